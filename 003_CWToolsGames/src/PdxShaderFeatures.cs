@@ -1,0 +1,415 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CWTools.Common;
+using CWTools.Utilities;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Core;
+using Position = CWTools.Utilities.Position;
+
+namespace CWTools.Games;
+
+public static partial class PdxShaderFeatures
+{
+    public static FSharpFunc<string, bool> isShaderFile
+    {
+        get { return PdxShaderPaths.isShaderFile; }
+    }
+
+    internal static FSharpList<ShaderSource> vanillaFxSources { get; set; } = FSharpList<ShaderSource>.Empty;
+
+    public static void loadVanillaFxSources(string vanillaPath)
+    {
+        try
+        {
+            // Both the FX folder and its parent are scanned, so files under gfx/FX can be found
+            // twice. Distinct removes those exact duplicates.
+            var roots = new[] { Path.Combine(vanillaPath, "gfx", "FX"), Path.Combine(vanillaPath, "gfx") };
+            var files = roots.SelectMany(root => PdxShaderFiles.scanShaderRoot(root)).Distinct().ToArray();
+            int failed = 0;
+            var sources = new List<ShaderSource>();
+            foreach (var filePath in files)
+            {
+                try
+                {
+                    sources.Add(new ShaderSource(filePath, File.ReadAllText(filePath)));
+                }
+                catch (Exception)
+                {
+                    // A file that cannot be read is counted and skipped so one bad file does not
+                    // abort the load. Only the total is logged afterwards.
+                    failed++;
+                }
+            }
+            // The same list is also handed to the runtime so that its vanilla sources match the
+            // ones used here.
+            vanillaFxSources = ListModule.OfSeq(sources);
+            PdxShaderRuntime.setVanillaShaderSources(
+                ListModule.OfSeq(vanillaFxSources.Select(s => new PdxShaderRuntime.ScriptSource(s.path, s.content))));
+            if (failed > 0)
+            {
+                Utils.logWarning.Invoke($"PdxShaderFeatures: failed to read {failed} of {files.Length} vanilla FX files under {vanillaPath}");
+            }
+        }
+        catch (Exception ex)
+        {
+            Utils.logWarning.Invoke($"PdxShaderFeatures: failed to scan vanilla FX files under {vanillaPath}: {ex.Message}");
+        }
+    }
+
+    public static FSharpList<ShaderSource> vanillaShaderSources()
+    {
+        return vanillaFxSources;
+    }
+
+    /// <summary>
+    /// Both slash styles are treated as separators. A path ending in a slash gives an empty name.
+    /// </summary>
+    internal static string fileName(string path)
+    {
+        var normalized = path.Replace('\\', '/');
+        var idx = normalized.LastIndexOf('/');
+        if (idx >= 0)
+        {
+            return normalized.Substring(idx + 1);
+        }
+        return normalized;
+    }
+
+    internal static ConcurrentDictionary<string, (DateTime, long, string)> fileTextCache { get; } = new();
+
+    internal static int fileTextCacheLimit => 2048;
+
+    internal static FSharpOption<string> readShaderFileText(string filepath)
+    {
+        var info = new FileInfo(filepath);
+        if (!info.Exists)
+        {
+            // A file that no longer exists has its cache entry dropped so a later file at that
+            // path is read fresh.
+            fileTextCache.TryRemove(filepath, out _);
+            return null;
+        }
+        if (fileTextCache.TryGetValue(filepath, out var cached))
+        {
+            var (writeTime, len, cachedText) = cached;
+            // Cached text is reused only while both the last write time and the length match, so
+            // an edit that keeps both the same is not seen.
+            if (writeTime == info.LastWriteTimeUtc && len == info.Length)
+            {
+                return FSharpOption<string>.Some(cachedText);
+            }
+        }
+        // Once the cache holds more than the limit, it is emptied in full instead of evicting
+        // single entries. Another thread may still add entries between the count check and the
+        // clear.
+        if (fileTextCache.Count > fileTextCacheLimit)
+        {
+            fileTextCache.Clear();
+        }
+        var text = File.ReadAllText(filepath);
+        fileTextCache[filepath] = (info.LastWriteTimeUtc, info.Length, text);
+        return FSharpOption<string>.Some(text);
+    }
+
+    /// <summary>
+    /// Builds the set of snapshots used to check one document. Order of the result: files linked
+    /// from resources (in resource order), then workspace files whose file name matches an include,
+    /// then the current document, then every vanilla FX source except one at the same path. The
+    /// second item is the current document's snapshot.
+    /// </summary>
+    internal static Tuple<FSharpList<PdxShaderProject.ShaderSnapshot>, PdxShaderProject.ShaderSnapshot> collectSnapshots(IEnumerable<Resource> resources, string filepath, string filetext)
+    {
+        var resourceList = ListModule.OfSeq(resources);
+        var normalizedPath = PdxShaderProject.canonicalizePath(filepath);
+
+        var linked = FSharpList<PdxShaderProject.ShaderSnapshot>.Empty;
+        FSharpOption<string> origin = null;
+        foreach (var resource in resourceList)
+        {
+            var path = PdxShaderProject.canonicalizePath(resource.filepath);
+            // Resources at the same canonical path as the open document are skipped, because the
+            // editor text passed in stands for that file instead of its saved contents. The first
+            // match supplies the logical path for the current snapshot.
+            if (string.Equals(path, normalizedPath, StringComparison.OrdinalIgnoreCase))
+            {
+                if (origin == null)
+                {
+                    origin = FSharpOption<string>.Some(resource.logicalpath);
+                }
+                continue;
+            }
+            var content = readShaderFileText(resource.filepath);
+            if (content == null)
+            {
+                continue;
+            }
+            var snapshot = PdxShaderProject.createSnapshot(PdxShaderProject.ShaderOrigin.RuntimeInclude, path, path, content.Value);
+            linked = FSharpList<PdxShaderProject.ShaderSnapshot>.Cons(snapshot, linked);
+        }
+
+        // Include targets are matched by bare file name only, so a workspace file with the same
+        // name in any folder counts as included. Ordinal comparison makes the name match
+        // case-sensitive, unlike the path checks above.
+        var includeNames = new HashSet<string>(
+            linked
+                .SelectMany(snapshot => PdxShaderProject.extractIncludes(snapshot))
+                .Select(entry => fileName(entry.resolvedLogicalPath?.Value ?? entry.resolvedPath?.Value ?? entry.rawValue)),
+            StringComparer.Ordinal);
+
+        var fromWorkspace = new List<PdxShaderProject.ShaderSnapshot>();
+        foreach (var r in resourceList)
+        {
+            var path = PdxShaderProject.canonicalizePath(r.filepath);
+            var name = fileName(path);
+            if (includeNames.Contains(name))
+            {
+                // This read goes straight to disk, not through the text cache, so a missing or
+                // locked file throws here and fails the whole collection.
+                fromWorkspace.Add(PdxShaderProject.createSnapshot(PdxShaderProject.ShaderOrigin.RuntimeInclude, path, path, File.ReadAllText(r.filepath)));
+            }
+        }
+
+        var fromVanilla = new List<PdxShaderProject.ShaderSnapshot>();
+        foreach (var source in vanillaFxSources)
+        {
+            var path = PdxShaderProject.canonicalizePath(source.path);
+            if (!string.Equals(path, normalizedPath, StringComparison.OrdinalIgnoreCase))
+            {
+                fromVanilla.Add(PdxShaderProject.createSnapshot(PdxShaderProject.ShaderOrigin.RuntimeInclude, path, path, source.content));
+            }
+        }
+
+        // With no matching resource, the file path itself serves as the logical path.
+        var current = PdxShaderProject.createSnapshot(PdxShaderProject.ShaderOrigin.CurrentDocument, filepath, Operators.DefaultArg(origin, filepath), filetext);
+        // Linked snapshots were gathered by consing, which reverses them, so they are reversed
+        // again to restore resource order.
+        var all = ListModule.Append(
+            ListModule.Reverse(linked),
+            ListModule.Append(
+                ListModule.OfSeq(fromWorkspace),
+                FSharpList<PdxShaderProject.ShaderSnapshot>.Cons(current, ListModule.OfSeq(fromVanilla))));
+        return Tuple.Create(all, current);
+    }
+
+    internal static FSharpSet<string> snapshotIncludeNames(FSharpList<PdxShaderProject.ShaderSnapshot> snapshots)
+    {
+        var names = ListModule.OfSeq(snapshots.Select(s => Path.GetFileName(s.logicalPath)));
+        return new FSharpSet<string>(names);
+    }
+
+    internal static Position.range rangeBetweenOffsets(string filepath, string text, int startOffset, int endOffset)
+    {
+        return Position.mkRange(filepath, PdxShaderProject.posFromOffset(text, startOffset), PdxShaderProject.posFromOffset(text, endOffset));
+    }
+
+    /// <summary>
+    /// A zero or negative length is widened to one character so the range is never empty. Example:
+    /// offset 10, length 0 gives 10 to 11.
+    /// </summary>
+    internal static Position.range rangeFromOffset(string filepath, string text, int offset, int length)
+    {
+        var endOffset = offset + Math.Max(1, length);
+        return Position.mkRange(filepath, PdxShaderProject.posFromOffset(text, offset), PdxShaderProject.posFromOffset(text, endOffset));
+    }
+
+    public static FSharpList<ShaderDocumentSymbol> documentSymbols(string filepath, string filetext)
+    {
+        var tree = PdxShaderSyntax.parse(filepath, filetext);
+        var symbols = new List<ShaderDocumentSymbol>();
+        foreach (var node in tree.root.children)
+        {
+            if (node is PdxShaderSyntax.ShaderSyntaxNode.FileDirective fileDirective)
+            {
+                var d = fileDirective.Item;
+                symbols.Add(new ShaderDocumentSymbol(
+                    d.kind.ToString(),
+                    FSharpOption<string>.Some(d.value),
+                    "file",
+                    rangeBetweenOffsets(filepath, filetext, d.startOffset, d.endOffset)));
+            }
+            else if (node is PdxShaderSyntax.ShaderSyntaxNode.Preprocessor preprocessor)
+            {
+                var p = preprocessor.Item;
+                symbols.Add(new ShaderDocumentSymbol(
+                    "#" + p.kind.ToString(),
+                    p.value,
+                    "preprocessor",
+                    rangeBetweenOffsets(filepath, filetext, p.startOffset, p.endOffset)));
+            }
+            else if (node is PdxShaderSyntax.ShaderSyntaxNode.BlockHeader blockHeader)
+            {
+                var h = blockHeader.Item;
+                symbols.Add(new ShaderDocumentSymbol(
+                    h.keyword + (h.name != null ? " " + h.name.Value : ""),
+                    null,
+                    "block",
+                    rangeBetweenOffsets(filepath, filetext, h.startOffset, h.endOffset)));
+            }
+        }
+        // The symbols are sorted by start line, then by column, to give document order.
+        return ListModule.OfSeq(symbols.OrderBy(s => (s.range.start_.line, s.range.start_.column)));
+    }
+
+    public static FSharpList<ShaderDocumentLink> documentLinks(IEnumerable<Resource> resources, string filepath, string filetext)
+    {
+        var collected = collectSnapshots(resources, filepath, filetext);
+        var current = collected.Item2;
+        var links = new List<ShaderDocumentLink>();
+        foreach (var entry in PdxShaderProject.extractIncludes(current))
+        {
+            // The file-system path is preferred over the logical path. Includes that resolve to
+            // neither get no link.
+            var target = entry.resolvedPath ?? entry.resolvedLogicalPath;
+            if (target == null)
+            {
+                continue;
+            }
+            // Absolute paths become file URIs. Single quotes are escaped as %27 afterwards, since
+            // AbsoluteUri leaves them as they are.
+            var targetUri = Uri.TryCreate(target.Value, UriKind.Absolute, out var uri) ? uri.AbsoluteUri : target.Value;
+            links.Add(new ShaderDocumentLink(
+                rangeBetweenOffsets(filepath, filetext, entry.startOffset, entry.endOffset),
+                targetUri.Replace("'", "%27", StringComparison.Ordinal),
+                entry.rawValue));
+        }
+        return ListModule.OfSeq(links);
+    }
+
+    internal static CWError includeProblemError(string filepath, string filetext, string message, int start, int length)
+    {
+        // The reported length is also at least 1, to match the widened range.
+        return new CWError("CWFX004", Severity.Warning, rangeFromOffset(filepath, filetext, start, length), Math.Max(1, length), message, null, null);
+    }
+
+    internal static FSharpList<CWError> frontendErrors(PdxShaderProject.ShaderSnapshot snapshot)
+    {
+        var semantic = PdxShaderProject.semanticSnapshot(snapshot);
+        var syntaxErrors = ListModule.OfSeq(
+            semantic.syntax.diagnostics.Select(d => includeProblemError(snapshot.filepath, snapshot.text, d.message, d.startOffset, d.length)));
+        var preprocessorErrors = ListModule.OfSeq(
+            semantic.preprocessor.diagnostics.Select(d => includeProblemError(snapshot.filepath, snapshot.text, d.message, d.startOffset, d.length)));
+        var hlslErrors = ListModule.OfSeq(
+            semantic.hlsl.diagnostics.Select(d => includeProblemError(snapshot.filepath, snapshot.text, d.message, d.startOffset, d.length)));
+        return ListModule.Append(syntaxErrors, ListModule.Append(preprocessorErrors, hlslErrors));
+    }
+
+    internal static FSharpList<CWError> validateFromResourcesV2(IEnumerable<Resource> resources, string filepath, string filetext)
+    {
+        var collected = collectSnapshots(resources, filepath, filetext);
+        var snapshots = collected.Item1;
+        var current = collected.Item2;
+        var workspace = PdxShaderProject.buildCompileUnit(snapshots, current);
+        var declarations = ListModule.OfSeq(workspace.units.SelectMany(snapshot => snapshot.runtime.declarations));
+        var references = ListModule.OfSeq(workspace.units.SelectMany(snapshot => snapshot.runtime.references));
+        var resolved = PdxShaderRuntime.resolveSemanticReferences(workspace.units, declarations, references);
+        var normalizedPath = PdxShaderProject.canonicalizePath(filepath);
+
+        var referenceErrors = new List<CWError>();
+        foreach (var reference in resolved
+                     .Where(reference => reference.enabled && string.Equals(PdxShaderProject.canonicalizePath(reference.packedNode.filepath), normalizedPath, StringComparison.OrdinalIgnoreCase))
+                     .Where(reference => reference.symbol == null))
+        {
+            // Only unresolved identifier tokens in the current file are reported. Disabled
+            // references and other node kinds are ignored.
+            if (reference.packedNode.node is PdxShaderSyntax.ShaderSyntaxNode.Token token
+                && token.Item2 != null
+                && token.Item2.Value.Equals(PdxShaderSyntax.TokenKind.Identifier))
+            {
+                FSharpOption<string> tokenText = reference.packedNode.text;
+                if (tokenText != null)
+                {
+                    referenceErrors.Add(new CWError(
+                        "CWFX002"
+                        , Severity.Warning
+                        , PdxShaderTokenRules.rangeForToken(filepath, filetext, reference.packedNode)
+                        , Math.Max(1, tokenText.Value.Length)
+                        , "Unknown shader reference: " + tokenText.Value
+                        , null
+                        , null));
+                }
+            }
+        }
+
+        Func<string, bool> isCurrentFile = path =>
+            string.Equals(PdxShaderProject.canonicalizePath(path), normalizedPath, StringComparison.OrdinalIgnoreCase);
+
+        var includeProblemErrors = ListModule.OfSeq(
+            workspace.includeProblems
+                .Where(problem => problem.cycle == null)
+                .Select(problem => includeProblemError(filepath, filetext, problem.message, problem.startOffset, problem.length)));
+
+        // Only cycles that pass through the current file are reported. Each distinct path sequence
+        // is reported once.
+        var cycles = ListModule.Distinct(ListModule.OfSeq(
+            workspace.includeProblems
+                .Where(problem => problem.cycle != null && problem.cycle.Value.Any(isCurrentFile))
+                .Select(problem => problem.cycle.Value)));
+        var cycleStart = ListModule.TryHead(PdxShaderProject.extractIncludes(current));
+
+        FSharpList<CWError> includeCycleErrors;
+        // Cycle warnings are all anchored on the first include in the current file, because the
+        // cycle carries no offset of its own. A file with no includes gets no cycle warning.
+        if (!cycles.IsEmpty && cycleStart != null)
+        {
+            var start = cycleStart.Value;
+            includeCycleErrors = ListModule.OfSeq(cycles.Select(cycle => new CWError(
+                "CWFX003"
+                , Severity.Warning
+                , rangeFromOffset(filepath, filetext, start.startOffset, start.endOffset - start.startOffset)
+                , Math.Max(1, start.endOffset - start.startOffset)
+                , "Circular shader include: " + string.Join(" -> ", cycle)
+                , null
+                , null)));
+        }
+        else
+        {
+            includeCycleErrors = FSharpList<CWError>.Empty;
+        }
+
+        return ListModule.Append(
+            frontendErrors(current),
+            ListModule.Append(ListModule.OfSeq(referenceErrors), ListModule.Append(includeProblemErrors, includeCycleErrors)));
+    }
+
+    public static FSharpList<CWError> validateFromResources(IEnumerable<Resource> resources, string filepath, string filetext)
+    {
+        return validateFromResourcesV2(resources, filepath, filetext);
+    }
+
+    public static FSharpList<CWError> validate<T>(IResourceAPI<T> resources, string filepath, string filetext) where T : ComputedData
+    {
+        return validateFromResourcesV2(resources.GetResources.Invoke(null), filepath, filetext);
+    }
+
+    /// <summary>
+    /// Turns a 1-based line and a column into a character offset, counting only '\n' as a line
+    /// break. Example: text "ab\ncd" with line 2, column 1 gives 3 + 1 = 4. A line past the end, or
+    /// a column past the text, is clamped to the text length.
+    /// </summary>
+    internal static int offsetAt(string text, Position.pos pos)
+    {
+        int line = 1;
+        int index = 0;
+        while (index < text.Length && line < Position.posLine(pos))
+        {
+            if (text[index] == '\n')
+            {
+                line = line + 1;
+            }
+            index = index + 1;
+        }
+        return Math.Min(text.Length, index + Math.Max(0, Position.posColumn(pos)));
+    }
+
+    /// <summary>
+    /// The end is inclusive and the length is at least 1, so an offset just after a span still
+    /// counts. Example: start 5, length 0 contains offsets 5 and 6.
+    /// </summary>
+    internal static bool containsOffset(int startOffset, int length, int offset)
+    {
+        return offset >= startOffset && offset <= startOffset + Math.Max(1, length);
+    }
+}
