@@ -26,24 +26,24 @@ namespace CWTools.Games
       var current = snapshotData.Item1;
       var offset = offsetAt(filetext, pos);
       var semantic = PdxShaderProject.semanticSnapshot(current);
-      var allDeclarations = ListModule.Collect(FuncConvert.FromFunc<Tuple<ShaderSnapshot, ShaderSemanticSnapshot>, FSharpList<ShaderDeclaration>>(snapshot => snapshot.Item2.hun), snapshots);
+      var allDeclarations = ListModule.Collect(FuncConvert.FromFunc<Tuple<ShaderSnapshot, ShaderSemanticSnapshot>, FSharpList<ShaderDeclaration>>(snapshot => snapshot.Item2.declarations), snapshots);
       var allSnapshots = ListModule.Map(FuncConvert.FromFunc<Tuple<ShaderSnapshot, ShaderSemanticSnapshot>, ShaderSnapshot>(snapshot => snapshot.Item1), snapshots);
-      var traceReferences = PdxShaderRuntime.resolveSemanticReferences(allSnapshots, allDeclarations, ListModule.Collect(FuncConvert.FromFunc<Tuple<ShaderSnapshot, ShaderSemanticSnapshot>, FSharpList<ShaderSemanticReference>>(pair => pair.Item2.huv), snapshots));
-      var selected = ListModule.TryFind(FuncConvert.FromFunc<HlslSymbol, bool>(symbol => symbolContainsOffset(symbol, offset)), semantic.huu.hzc);
-      var symbolSelection = selected != null ? FSharpOption<Tuple<string, FSharpSet<string>>>.Some(Tuple.Create(selected.Value.hxx, SetModule.Singleton(selected.Value.hxw))) : null;
-      var reference = ListModule.TryFind(FuncConvert.FromFunc<HlslReference, bool>(referenceObj => rangeContainsOffset(referenceObj.hyp, offset)), semantic.huu.hzd);
+      var traceReferences = PdxShaderRuntime.resolveSemanticReferences(allSnapshots, allDeclarations, ListModule.Collect(FuncConvert.FromFunc<Tuple<ShaderSnapshot, ShaderSemanticSnapshot>, FSharpList<ShaderSemanticReference>>(pair => pair.Item2.references), snapshots));
+      var selected = ListModule.TryFind(FuncConvert.FromFunc<HlslSymbol, bool>(symbol => symbolContainsOffset(symbol, offset)), semantic.HlslIndex.Symbols);
+      var symbolSelection = selected != null ? FSharpOption<Tuple<string, FSharpSet<string>>>.Some(Tuple.Create(selected.Value.Name, SetModule.Singleton(selected.Value.Id))) : null;
+      var reference = ListModule.TryFind(FuncConvert.FromFunc<HlslReference, bool>(referenceObj => spanContainsOffset(offset, referenceObj.Span)), semantic.HlslIndex.References);
       // A symbol under the cursor takes precedence over a reference at the same offset; the
       // symbol's single qualifier becomes a one-element set, while a reference carries every
       // candidate in its set.
       var referenceSelection = symbolSelection != null
         ? symbolSelection
-        : reference != null ? FSharpOption<Tuple<string, FSharpSet<string>>>.Some(Tuple.Create(reference.Value.hym, new FSharpSet<string>(reference.Value.hys))) : null;
+        : reference != null ? FSharpOption<Tuple<string, FSharpSet<string>>>.Some(Tuple.Create(reference.Value.Name, new FSharpSet<string>(reference.Value.CandidateIds))) : null;
       // Declarations are matched by position and file path, so this finds declarations in the
       // current file even when the offset lookups above miss.
-      var declarationObj = ListModule.TryFind(FuncConvert.FromFunc<ShaderDeclaration, bool>(declaration => rangeContainsPos(declaration.hnc, pos, filepath)), allDeclarations);
-      var declarationSelection = declarationObj != null ? FSharpOption<Tuple<string, FSharpSet<string>>>.Some(Tuple.Create(declarationObj.Value.hne, SetModule.Singleton(declarationObj.Value.hnd))) : null;
-      var semanticReferenceObj = ListModule.TryFind(FuncConvert.FromFunc<ShaderSemanticReference, bool>(referenceObj => rangeContainsPos(referenceObj.hno, pos, filepath)), traceReferences);
-      var semanticReferenceSelection = semanticReferenceObj != null ? FSharpOption<Tuple<string, FSharpSet<string>>>.Some(Tuple.Create(semanticReferenceObj.Value.hnp, new FSharpSet<string>(semanticReferenceObj.Value.hnq))) : null;
+      var declarationObj = ListModule.TryFind(FuncConvert.FromFunc<ShaderDeclaration, bool>(declaration => rangeContainsPos(declaration.Range, pos, filepath)), allDeclarations);
+      var declarationSelection = declarationObj != null ? FSharpOption<Tuple<string, FSharpSet<string>>>.Some(Tuple.Create(declarationObj.Value.Name, SetModule.Singleton(declarationObj.Value.Id))) : null;
+      var semanticReferenceObj = ListModule.TryFind(FuncConvert.FromFunc<ShaderSemanticReference, bool>(referenceObj => rangeContainsPos(referenceObj.Range, pos, filepath)), traceReferences);
+      var semanticReferenceSelection = semanticReferenceObj != null ? FSharpOption<Tuple<string, FSharpSet<string>>>.Some(Tuple.Create(semanticReferenceObj.Value.Name, new FSharpSet<string>(semanticReferenceObj.Value.TargetIds))) : null;
       // Seed priority is fixed: a symbol or local reference under the cursor wins, then a
       // project-wide declaration at the position, then a resolved semantic reference. Reordering
       // changes which name is searched when several overlap.
@@ -60,15 +60,15 @@ namespace CWTools.Games
         var name = seed2.Value.Item1;
         var names = seed2.Value.Item2;
         var declarationRanges = ListModule.Map(
-          FuncConvert.FromFunc<ShaderDeclaration, global::CWTools.Utilities.Position.range>(declaration => declaration.hnb),
-          ListModule.Filter(FuncConvert.FromFunc<ShaderDeclaration, bool>(declaration => declaration.hna == name && names.Contains(declaration.hnd)), allDeclarations));
+          FuncConvert.FromFunc<ShaderDeclaration, global::CWTools.Utilities.Position.range>(declaration => declaration.Range),
+          ListModule.Filter(FuncConvert.FromFunc<ShaderDeclaration, bool>(declaration => declaration.Name == name && names.Contains(declaration.Id)), allDeclarations));
         var referenceRanges = ListModule.Map(
-          FuncConvert.FromFunc<ShaderSemanticReference, global::CWTools.Utilities.Position.range>(semanticReference => semanticReference.hn6),
-          ListModule.Filter(FuncConvert.FromFunc<ShaderSemanticReference, bool>(semanticReference => semanticReference.hn4 == name && semanticReference.hnq.Any(names.Contains)), traceReferences));
+          FuncConvert.FromFunc<ShaderSemanticReference, global::CWTools.Utilities.Position.range>(semanticReference => semanticReference.Range),
+          ListModule.Filter(FuncConvert.FromFunc<ShaderSemanticReference, bool>(semanticReference => semanticReference.Name == name && semanticReference.TargetIds.Any(names.Contains)), traceReferences));
         // Callers are gathered only when at least one declaration matches the selected set. This
         // rebuilds the whole model with the current buffer as the single overlay, which is the
         // costly step, so it is skipped when nothing is declared.
-        var callerRanges = ListModule.Filter(FuncConvert.FromFunc<ShaderDeclaration, bool>(declaration => names.Contains(declaration.hnd)), allDeclarations).IsEmpty
+        var callerRanges = ListModule.Filter(FuncConvert.FromFunc<ShaderDeclaration, bool>(declaration => names.Contains(declaration.Id)), allDeclarations).IsEmpty
           ? ListModule.Empty<global::CWTools.Utilities.Position.range>()
           : ListModule.Map(
               FuncConvert.FromFunc<ShaderCallEvidence, global::CWTools.Utilities.Position.range>(evidence => evidence.range),
@@ -106,7 +106,7 @@ namespace CWTools.Games
       var snapshots = snapshotData.Item2;
       var offset = offsetAt(filetext, pos);
       // Only the snapshot for this exact file path is used. An unknown path gives no help.
-      var maybeSnapshot = ListModule.TryFind(FuncConvert.FromFunc<Tuple<ShaderSnapshot, ShaderSemanticSnapshot>, bool>(candidate => candidate.Item1.hqu == filepath), snapshots);
+      var maybeSnapshot = ListModule.TryFind(FuncConvert.FromFunc<Tuple<ShaderSnapshot, ShaderSemanticSnapshot>, bool>(candidate => candidate.Item1.FilePath == filepath), snapshots);
       if (maybeSnapshot == null)
       {
         return null;
@@ -117,18 +117,18 @@ namespace CWTools.Games
       return ListModule.TryPick(
         FuncConvert.FromFunc<HlslReference, FSharpOption<ShaderSignatureHelp>>(reference => ListModule.TryPick(
           FuncConvert.FromFunc<ShaderSignature, FSharpOption<ShaderSignatureHelp>>(signature =>
-            signature.hnf.name == reference.hym && signature.hnf.parameters.Length >= reference.hys.Length
+            signature.Definition.name == reference.Name && signature.Definition.parameters.Length >= reference.Arguments.Length
               ? FSharpOption<ShaderSignatureHelp>.Some(new ShaderSignatureHelp(
-                  signature.hnf.name + "(" + string.Join(", ", signature.hnf.parameters) + ") : " + signature.hnf.result,
-                  FSharpOption<string>.Some(reference.hym),
-                  FSharpOption<int>.Some(1 + Math.Min(reference.hys.Length, signature.hnf.parameters.Length)),
-                  ListModule.OfArray(signature.hnf.parameters),
-                  FSharpOption<ShaderSignatureDoc>.Some(new ShaderSignatureDoc(signature.hnf.documentation.text, signature.hnf.documentation.url))))
+                  signature.Definition.name + "(" + string.Join(", ", signature.Definition.parameters) + ") : " + signature.Definition.result,
+                  FSharpOption<string>.Some(reference.Name),
+                  FSharpOption<int>.Some(1 + Math.Min(reference.Arguments.Length, signature.Definition.parameters.Length)),
+                  ListModule.OfArray(signature.Definition.parameters),
+                  FSharpOption<ShaderSignatureDoc>.Some(new ShaderSignatureDoc(signature.Definition.documentation.text, signature.Definition.documentation.url))))
               : null),
-          builtInSignatures(reference.hym))),
+          builtInSignatures(reference.Name))),
         ListModule.SortWith(
-          FuncConvert.FromFunc<HlslReference, HlslReference, int>((left, right) => right.hyo.idg.CompareTo(left.hyo.idg)),
-          ListModule.Filter(FuncConvert.FromFunc<HlslReference, bool>(reference => spanContainsOffset(offset, reference.hyo)), semantic.huu.hzd)));
+          FuncConvert.FromFunc<HlslReference, HlslReference, int>((left, right) => right.CallSpan.Start.CompareTo(left.CallSpan.Start)),
+          ListModule.Filter(FuncConvert.FromFunc<HlslReference, bool>(reference => spanContainsOffset(offset, reference.CallSpan)), semantic.HlslIndex.References)));
     }
 
     [global::Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] {
@@ -139,9 +139,9 @@ namespace CWTools.Games
       var snapshot = PdxShaderProject.createSnapshot(ShaderOrigin.CurrentDocument, filepath, filepath, filetext);
       var semantic = PdxShaderProject.semanticSnapshot(snapshot);
       var symbolMap = new Dictionary<(int, int), HlslSymbol>();
-      foreach (var symbol in semantic.huu.hzc)
+      foreach (var symbol in semantic.HlslIndex.Symbols)
       {
-        var key = (symbol.hyb.idg, symbol.hyb.Length);
+        var key = (symbol.Span.Start, symbol.Span.Length);
         // The first symbol per (start, length) wins, so a later symbol with an identical span
         // never changes the highlighting.
         if (!symbolMap.ContainsKey(key))
@@ -152,7 +152,7 @@ namespace CWTools.Games
 
       // Only the PDX_OPENGL variant's defines are consulted for classification. Find throws if
       // that variant is absent from the defaults.
-      var platformVariant = ListModule.Find(FuncConvert.FromFunc<PlatformVariant, bool>(variant => variant.hqs == "PDX_OPENGL"), PdxShaderPreprocessor.defaultPlatformVariants);
+      var platformVariant = ListModule.Find(FuncConvert.FromFunc<PlatformVariant, bool>(variant => variant.Name == "PDX_OPENGL"), PdxShaderPreprocessor.defaultPlatformVariants);
 
       (int, int)? classify(ShaderToken token)
       {
@@ -185,17 +185,17 @@ namespace CWTools.Games
           case ShaderTokenKind.Identifier:
             // A token resolved to a declared symbol takes priority over all name-list lookups
             // below. Symbol kinds not listed here fall through to those lookups.
-            if (symbolMap.TryGetValue((token.span.idg, token.span.Length), out var symbol))
+            if (symbolMap.TryGetValue((token.span.Start, token.span.Length), out var symbol))
             {
-              switch (symbol.hxy)
+              switch (symbol.Kind)
               {
-                case HlslSymbolKind.Function:
+                case HlslSymbolKind.FunctionSymbol:
                   return (tokenTypeFunction, 0);
                 case HlslSymbolKind.Parameter:
                   return (tokenTypeParameter, modifierDeclaration);
                 case HlslSymbolKind.Variable:
                   return (tokenTypeVariable, 0);
-                case HlslSymbolKind.Struct:
+                case HlslSymbolKind.StructSymbol:
                   return (tokenTypeType, 0);
                 case HlslSymbolKind.Field:
                   return (tokenTypeProperty, 0);
@@ -222,7 +222,7 @@ namespace CWTools.Games
               return (tokenTypeType, 0);
             }
 
-            if (semantic.hus.idp.Any(macro => macro.hqf == token.text))
+            if (semantic.syntax.macros.Any(macro => macro.Name == token.text))
             {
               return (tokenTypeParameter, modifierReadonly);
             }
@@ -232,7 +232,7 @@ namespace CWTools.Games
               return (tokenTypeProperty, 0);
             }
 
-            if (platformVariant.hqq.ContainsKey(token.text))
+            if (platformVariant.Defines.ContainsKey(token.text))
             {
               return (tokenTypeMethod, 0);
             }
@@ -272,7 +272,8 @@ namespace CWTools.Games
             return (tokenTypeNumber, 0);
           case ShaderTokenKind.String:
             return (tokenTypeString, 0);
-          case ShaderTokenKind.Comment:
+          case ShaderTokenKind.LineComment:
+          case ShaderTokenKind.BlockComment:
             return (tokenTypeComment, 0);
           // Symbol tokens whose text is an HLSL type name are coloured as types, and the rest as
           // operators.
@@ -295,10 +296,10 @@ namespace CWTools.Games
           {
             var classification = classify(token);
             return classification.HasValue
-              ? FSharpOption<ShaderSemanticToken>.Some(new ShaderSemanticToken(token.span.idg, token.span.Length, classification.Value.Item1, classification.Value.Item2))
+              ? FSharpOption<ShaderSemanticToken>.Some(new ShaderSemanticToken(token.span.Start, token.span.Length, classification.Value.Item1, classification.Value.Item2))
               : null;
           }),
-          semantic.hus.idy));
+          semantic.syntax.tokens));
     }
 
     [global::Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] {
@@ -312,21 +313,21 @@ namespace CWTools.Games
       {
         // Only functions, structs, variables and parameters get hints. The label is the kind name
         // and the hint sits on the symbol's span.
-        switch (symbol.hxy)
+        switch (symbol.Kind)
         {
-          case HlslSymbolKind.Function:
-          case HlslSymbolKind.Struct:
+          case HlslSymbolKind.FunctionSymbol:
+          case HlslSymbolKind.StructSymbol:
           case HlslSymbolKind.Variable:
           case HlslSymbolKind.Parameter:
             return FSharpOption<ShaderInlayHint>.Some(new ShaderInlayHint(
-              hlslSymbolKindName(symbol.hxy),
-              symbol.hyb,
-              symbol.hxw));
+              hlslSymbolKindName(symbol.Kind),
+              symbol.Span,
+              symbol.Id));
           default:
             return null;
         }
       }),
-      semantic.huu.hzc);
+      semantic.HlslIndex.Symbols);
     }
 
     [global::Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] {
@@ -336,7 +337,7 @@ namespace CWTools.Games
     {
       var snapshot = PdxShaderProject.createSnapshot(ShaderOrigin.CurrentDocument, filepath, filepath, filetext);
       var semantic = PdxShaderProject.semanticSnapshot(snapshot);
-      return foldingRangesFromSyntax(filepath, filetext, semantic.hus.idz);
+      return foldingRangesFromSyntax(filepath, filetext, semantic.syntax.root);
     }
 
     [global::Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] {
@@ -348,7 +349,7 @@ namespace CWTools.Games
       var snapshot = PdxShaderProject.createSnapshot(ShaderOrigin.CurrentDocument, filepath, filepath, filetext);
       var semantic = PdxShaderProject.semanticSnapshot(snapshot);
       var offset = offsetAt(filetext, pos);
-      return selectionRangesAt(filepath, filetext, offset, semantic.hus.idz);
+      return selectionRangesAt(filepath, filetext, offset, semantic.syntax.root);
     }
 
     [global::Microsoft.FSharp.Core.CompilationArgumentCounts(new int[] {
@@ -360,7 +361,7 @@ namespace CWTools.Games
     {
       var snapshot = PdxShaderProject.createSnapshot(ShaderOrigin.CurrentDocument, filepath, filepath, filetext);
       var semantic = PdxShaderProject.semanticSnapshot(snapshot);
-      var tokenSpans = tokenSpansOf(semantic.hus.idz);
+      var tokenSpans = tokenSpansOf(semantic.syntax.root);
       // CRLF is converted to LF before splitting, so each line offset below advances by length +
       // 1, matching a single newline character.
       var lines = filetext.Replace("\r\n", "\n").Split('\n');
@@ -382,11 +383,11 @@ namespace CWTools.Games
           // The first token overlapping the line marks the line's leading comment, and only the
           // part inside the line is kept. For a token at 5–20 on a line at 10–15, the substring is
           // taken from 0 with length 5.
-          var firstTokenSpan = ListModule.TryFind(FuncConvert.FromFunc<TextSpan, bool>(span => span.idg < lineEnd && span.idh > lineStart), tokenSpans);
+          var firstTokenSpan = ListModule.TryFind(FuncConvert.FromFunc<TextSpan, bool>(span => span.Start < lineEnd && span.End > lineStart), tokenSpans);
           var leadingComment = firstTokenSpan != null
             ? line.Substring(
-                Math.Max(firstTokenSpan.Value.idg - lineStart, 0),
-                Math.Min(firstTokenSpan.Value.idh, lineEnd) - Math.Max(firstTokenSpan.Value.idg, lineStart)).Trim()
+                Math.Max(firstTokenSpan.Value.Start - lineStart, 0),
+                Math.Min(firstTokenSpan.Value.End, lineEnd) - Math.Max(firstTokenSpan.Value.Start, lineStart)).Trim()
             : string.Empty;
           // Indentation is lowered before the line is emitted and raised after it, so a closing
           // line sits at the outer level and the line after an opener is indented. The level never
@@ -414,17 +415,17 @@ namespace CWTools.Games
       var current = snapshotData.Item1;
       var semantic = PdxShaderProject.semanticSnapshot(current);
       var offset = offsetAt(filetext, pos);
-      var selectedSymbol = ListModule.TryFind(FuncConvert.FromFunc<HlslSymbol, bool>(symbol => symbolContainsOffset(symbol, offset)), semantic.huu.hzc);
-      var selectedReference = ListModule.TryFind(FuncConvert.FromFunc<HlslReference, bool>(reference => rangeContainsOffset(reference.hyp, offset)), semantic.huu.hzd);
+      var selectedSymbol = ListModule.TryFind(FuncConvert.FromFunc<HlslSymbol, bool>(symbol => symbolContainsOffset(symbol, offset)), semantic.HlslIndex.Symbols);
+      var selectedReference = ListModule.TryFind(FuncConvert.FromFunc<HlslReference, bool>(reference => spanContainsOffset(offset, reference.Span)), semantic.HlslIndex.References);
       var maybeDefinition = selectedSymbol != null
-        ? FSharpOption<Tuple<string, string, TextSpan>>.Some(Tuple.Create(selectedSymbol.Value.hxx, hlslSymbolKindName(selectedSymbol.Value.hxy), selectedSymbol.Value.hyb))
+        ? FSharpOption<Tuple<string, string, TextSpan>>.Some(Tuple.Create(selectedSymbol.Value.Name, hlslSymbolKindName(selectedSymbol.Value.Kind), selectedSymbol.Value.Span))
         : (selectedReference != null
-            ? FSharpOption<Tuple<string, string, TextSpan>>.Some(Tuple.Create(selectedReference.Value.hym, "hlsl_reference", selectedReference.Value.hyo))
+            ? FSharpOption<Tuple<string, string, TextSpan>>.Some(Tuple.Create(selectedReference.Value.Name, "hlsl_reference", selectedReference.Value.Span))
             : null);
       // When neither a symbol nor a reference lies under the offset, an outer project definition
       // is tried. Its tuple stores the kind first and the name second, so the two are swapped
       // here.
-      var outerDefinition = ListModule.TryFind(FuncConvert.FromFunc<Tuple<string, string, TextSpan>, bool>(item => rangeContainsOffset(item.Item3, offset)), outerDefinitions(current));
+      var outerDefinition = ListModule.TryFind(FuncConvert.FromFunc<Tuple<string, string, TextSpan>, bool>(item => spanContainsOffset(offset, item.Item3)), outerDefinitions(current));
       var maybeRename = maybeDefinition != null
         ? maybeDefinition
         : outerDefinition != null
@@ -441,7 +442,7 @@ namespace CWTools.Games
       var targetSpan = rename.Item3;
       // Rename edits come from referencesAt at the same position, so the rename target and the
       // edit list resolve through the same lookups.
-      return FSharpOption<ShaderRenameTarget>.Some(new ShaderRenameTarget(name, kind, global::CWTools.Utilities.Position.mkRange(filepath, PdxShaderProject.posFromOffset(filetext, targetSpan.idg), PdxShaderProject.posFromOffset(filetext, targetSpan.idh)), referencesAt(resources, pos, filepath, filetext)));
+      return FSharpOption<ShaderRenameTarget>.Some(new ShaderRenameTarget(name, kind, global::CWTools.Utilities.Position.mkRange(filepath, PdxShaderProject.posFromOffset(filetext, targetSpan.Start), PdxShaderProject.posFromOffset(filetext, targetSpan.End)), referencesAt(resources, pos, filepath, filetext)));
 
     }
 
@@ -455,7 +456,7 @@ namespace CWTools.Games
     {
       // Both ends are inclusive, so a cursor just past the last character still counts as inside
       // the span.
-      return (offset >= span.idg && offset <= span.idh);
+      return (offset >= span.Start && offset <= span.End);
     }
 
     /// <summary>
@@ -465,7 +466,7 @@ namespace CWTools.Games
     /// </summary>
     internal static FSharpList<ShaderSyntaxNode> containingNodePath(int offset, ShaderSyntaxNode node)
     {
-      if (!(spanContainsOffset(offset, node.idq)))
+      if (!(spanContainsOffset(offset, node.Span)))
       {
         return ListModule.Empty<ShaderSyntaxNode>();
       }
@@ -477,7 +478,7 @@ namespace CWTools.Games
           var path = containingNodePath(offset, child);
           return path.IsEmpty ? null : FSharpOption<FSharpList<ShaderSyntaxNode>>.Some(path);
         }),
-        node.idv);
+        node.children);
       FSharpList<ShaderSyntaxNode> suffix = childPath != null ? childPath.Value : ListModule.Empty<ShaderSyntaxNode>();
       return FSharpList<ShaderSyntaxNode>.Cons(item, suffix);
 

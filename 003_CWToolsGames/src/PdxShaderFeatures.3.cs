@@ -28,7 +28,7 @@ public static partial class PdxShaderFeatures
         {
             // Resolution runs against the open file's snapshot, so a relative target is looked up
             // from that file.
-            PdxShaderProject.IncludeResolution includeResolution = PdxShaderProject.resolveInclude(snapshots, current, includeEntry.Target);
+            PdxShaderProject.IncludeResolution includeResolution = PdxShaderProject.resolveInclude(snapshots, current, includeEntry.rawValue);
             if ((object)includeResolution is PdxShaderProject.IncludeResolution.Resolved)
             {
                 // An empty F# list has a null tail, so a non-null tail means at least one
@@ -39,7 +39,7 @@ public static partial class PdxShaderFeatures
                     // Only the first candidate becomes the link target. Any further candidates are
                     // ignored here.
                     PdxShaderProject.ShaderSnapshot headOrDefault = ((PdxShaderProject.IncludeResolution.Resolved)((object)includeResolution))._candidates.HeadOrDefault;
-                    return FSharpOption<ShaderDocumentLink>.Some(new ShaderDocumentLink(rangeFromOffset(filepath, filetext, includeEntry.Start, includeEntry.Length), headOrDefault.Path));
+                    return FSharpOption<ShaderDocumentLink>.Some(new ShaderDocumentLink(rangeFromOffset(filepath, filetext, includeEntry.startOffset, includeEntry.Length), headOrDefault.FilePath));
                 }
             }
             // Unresolved or non-Resolved results produce no link, so the include text stays plain.
@@ -67,7 +67,7 @@ public static partial class PdxShaderFeatures
             string value;
             // Syntax diagnostic kinds map onto codes: tag 1 gives CWFX102, tags 2 and 3 give
             // CWFX103, tags 4 and 5 give CWFX104. Tag 0 and any other tag fall back to CWFX101.
-            switch (diagnostic.Kind.Tag)
+            switch ((int)diagnostic.Kind)
             {
                 case 1:
                     value = "CWFX102";
@@ -85,7 +85,7 @@ public static partial class PdxShaderFeatures
                     break;
             }
             Severity item = Severity.Error;
-            string path = snapshot.Path;
+            string path = snapshot.FilePath;
             string text = snapshot.Text;
             int start = diagnostic.Span.Start;
             int num = diagnostic.Span.Length;
@@ -117,7 +117,7 @@ public static partial class PdxShaderFeatures
         {
             string code = diagnostic.Code;
             Severity item = Severity.Error;
-            string path = snapshot.Path;
+            string path = snapshot.FilePath;
             string text = snapshot.Text;
             int start = diagnostic.Span.Start;
             int num = diagnostic.Span.Length;
@@ -147,7 +147,7 @@ public static partial class PdxShaderFeatures
         {
             string code = diagnostic.Code;
             Severity item = Severity.Warning;
-            string path = snapshot.Path;
+            string path = snapshot.FilePath;
             string text = snapshot.Text;
             int start = diagnostic.Span.Start;
             int num = diagnostic.Span.Length;
@@ -210,7 +210,7 @@ public static partial class PdxShaderFeatures
             // Reference kinds 0 to 4 map to a code and message. Tags 0 to 2 share CWFX001 and
             // differ only in the stage named. Any other tag yields no pair, so no error is
             // produced for it.
-            FSharpOption<Tuple<string, string>> fSharpOption = reference.Kind.Tag switch
+            FSharpOption<Tuple<string, string>> fSharpOption = (int)reference.Kind switch
             {
                 0 => FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>("CWFX001", PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Effect references undefined Vertex MainCode \"%s\"")).Invoke(reference.Name))),
                 1 => FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>("CWFX001", PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Effect references undefined Pixel MainCode \"%s\"")).Invoke(reference.Name))),
@@ -577,7 +577,7 @@ public static partial class PdxShaderFeatures
     }
 
     [Serializable]
-    internal sealed partial class CycleToError : FSharpFunc<FSharpList<string>, CWError>
+    internal sealed partial class IncludeCycleError : FSharpFunc<FSharpList<string>, CWError>
     {
         public string filepath;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using CWTools.Common;
-using CWTools.Utilities.Position;
+using static CWTools.Utilities.Position;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 namespace CWTools.Games
@@ -26,7 +26,7 @@ namespace CWTools.Games
       {
         // The cycle is joined as "a -> b -> c", and the error is put at the include entry that
         // started the cycle, not at the file where the loop closes.
-        return global::CWTools.Games.PdxShaderFeatures.includeProblemError(this.filepath, this.filetext, PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>((PrintfFormat<FSharpFunc<string, string>, Unit, string, string>)new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Include cycle detected: %s")).Invoke(StringModule.Concat(" -> ", (IEnumerable<string>)cyclePath)), anchor.huw, anchor.hux);
+        return global::CWTools.Games.PdxShaderFeatures.includeProblemError(this.filepath, this.filetext, PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>((PrintfFormat<FSharpFunc<string, string>, Unit, string, string>)new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Include cycle detected: %s")).Invoke(StringModule.Concat(" -> ", (IEnumerable<string>)cyclePath)), anchor.startOffset, anchor.Length);
       }
     }
     /// <summary>
@@ -77,7 +77,7 @@ namespace CWTools.Games
       {
         // A reference's span is tested against the offset through its start and length, so which
         // edge counts as inside is settled by containsOffset.
-        return global::CWTools.Games.PdxShaderFeatures.containsOffset(reference.hyo.idg, reference.hyo.Length, this.offset);
+        return global::CWTools.Games.PdxShaderFeatures.containsOffset(reference.CallSpan.Start, reference.CallSpan.Length, this.offset);
       }
     }
     [global::System.Serializable]
@@ -93,14 +93,14 @@ namespace CWTools.Games
       }
       public override bool Invoke(PdxShaderRuntime.ShaderSemanticReference reference)
       {
-        string referenceFile = reference.hns;
+        string referenceFile = reference.FilePath;
         // Paths are canonicalized on both sides because a reference's file and the cursor's file
         // may be spelled differently for the same file.
         if (string.Equals(PdxShaderProject.canonicalizePath(referenceFile), PdxShaderProject.canonicalizePath(this.filepath), StringComparison.Ordinal))
         {
           // Once the files match, the hit depends only on whether the position lies inside the
           // reference's range.
-          return PdxShaderFeatures.hcp(this.pos, reference.hnv);
+          return PdxShaderFeatures.posWithinRange(this.pos, reference.Range);
         }
         return false;
       }
@@ -118,13 +118,13 @@ namespace CWTools.Games
       /// </summary>
       public override Tuple<int, string, int, int> Invoke(PdxShaderRuntime.ShaderDeclaration declaration)
       {
-        int rank = PdxShaderProject.originRank(declaration.hni);
-        string file = declaration.hng;
-        range startRange = declaration.hnk;
+        int rank = PdxShaderProject.originRank(declaration.Origin);
+        string file = declaration.FilePath;
+        range startRange = declaration.Range;
         // The low 21 bits of range.code hold the start line, so lines up to 2097151 fit; for
         // example a code of 0x600005 gives line 5.
         int startLine = (int)((startRange.code & 2097151L) >> 0);
-        range columnRange = declaration.hnk;
+        range columnRange = declaration.Range;
         // Bits 21 through 31 hold the start column, so a code of 0x600005 gives column 3; only the
         // start of the range takes part in the key.
         return new Tuple<int, string, int, int>(rank, file, startLine, (int)((columnRange.code & 4292870144L) >> 21));
@@ -147,7 +147,7 @@ namespace CWTools.Games
       {
         // A declaration whose id is in the set always matches; the name is looked at only when the
         // set is empty.
-        if (ids.Contains(declaration.hnd))
+        if (ids.Contains(declaration.Id))
         {
           return true;
         }
@@ -155,7 +155,7 @@ namespace CWTools.Games
         // are known, a name that matches alone is not enough.
         if (ids.IsEmpty)
         {
-          return declaration.hne.Equals(this.name, StringComparison.OrdinalIgnoreCase);
+          return declaration.Name.Equals(this.name, StringComparison.OrdinalIgnoreCase);
         }
         return false;
       }
@@ -173,12 +173,12 @@ namespace CWTools.Games
       }
       public override bool Invoke(PdxShaderRuntime.ShaderDeclaration declaration)
       {
-        string declarationFile = declaration.hng;
+        string declarationFile = declaration.FilePath;
         // This is the same path rule as for semantic references: canonicalize both sides, then
         // compare ordinally, before the position is checked against the declaration range.
         if (string.Equals(PdxShaderProject.canonicalizePath(declarationFile), PdxShaderProject.canonicalizePath(this.filepath), StringComparison.Ordinal))
         {
-          return PdxShaderFeatures.hcp(this.pos, declaration.hnk);
+          return PdxShaderFeatures.posWithinRange(this.pos, declaration.Range);
         }
         return false;
       }
@@ -208,24 +208,24 @@ namespace CWTools.Games
       }
       public override bool Invoke(PdxShaderRuntime.ShaderDeclaration declaration)
       {
-        string declarationFile = declaration.hng;
+        string declarationFile = declaration.FilePath;
         string targetFile;
         {
           // The target range holds only a file index, so the path is looked up in the shared table
           // before it is compared with the declaration's file.
-          int fileIndex = target.fidx;
+          int fileIndex = target.fileindex;
           targetFile = fileIndexTable.IndexToFile(fileIndex);
         }
         // Both paths are canonicalized before the ordinal comparison, so two spellings of the same
         // file still match; after that the comparison is case-sensitive.
         if (string.Equals(PdxShaderProject.canonicalizePath(declarationFile), PdxShaderProject.canonicalizePath(targetFile), StringComparison.Ordinal))
         {
-          range declarationRange = declaration.hnk;
+          range declarationRange = declaration.Range;
           // Only the start line and start column are compared, so a declaration whose range begins
           // where the target begins matches even if the two ranges end in different places.
           if ((int)((declarationRange.code & 2097151L) >> 0) == (int)((this.target.code & 2097151L) >> 0))
           {
-            declarationRange = declaration.hnk;
+            declarationRange = declaration.Range;
             return (int)((declarationRange.code & 4292870144L) >> 21) == (int)((this.target.code & 4292870144L) >> 21);
           }
         }
@@ -363,7 +363,7 @@ namespace CWTools.Games
       }
       public override FSharpOption<FSharpList<PdxShaderSyntax.ShaderSyntaxNode>> Invoke(PdxShaderSyntax.ShaderSyntaxNode child)
       {
-        FSharpList<PdxShaderSyntax.ShaderSyntaxNode> path = PdxShaderFeatures.hcr(this.offset, child);
+        FSharpList<PdxShaderSyntax.ShaderSyntaxNode> path = PdxShaderFeatures.containingNodePath(this.offset, child);
         // A path with no tail holds one node or none, which this treats as no match inside the
         // child, so None is returned rather than a bare path.
         if ((object)path.TailOrNull == null)
@@ -382,10 +382,10 @@ namespace CWTools.Games
       }
       public override FSharpOption<PdxShaderSyntax.ShaderNodeKind> Invoke(PdxShaderSyntax.ShaderSyntaxNode node)
       {
-        PdxShaderSyntax.ShaderNodeKind kind = node.ido;
+        PdxShaderSyntax.ShaderNodeKind kind = node.Kind;
         // Only these union tags count as selectable node kinds; every other kind gives None, so
         // the caller can skip it with a choose.
-        switch (kind.Tag)
+        switch ((int)kind)
         {
           case 1:
           case 7:
@@ -413,10 +413,10 @@ namespace CWTools.Games
       }
       public override bool Invoke(PdxShaderSyntax.ShaderSyntaxNode node)
       {
-        PdxShaderSyntax.ShaderNodeKind kind = node.ido;
+        PdxShaderSyntax.ShaderNodeKind kind = node.Kind;
         PdxShaderSyntax.ShaderNodeKind hlslRegion = global::CWTools.Games.PdxShaderSyntax.ShaderNodeKind.HlslRegion;
         // Structural equality against the HlslRegion case finds the nodes that hold raw HLSL text.
-        return kind.Equals(hlslRegion, LanguagePrimitives.GenericEqualityComparer);
+        return kind.Equals(hlslRegion);
       }
 
       internal static readonly PdxShaderFeatures.IsHlslRegion Instance = new PdxShaderFeatures.IsHlslRegion();
@@ -435,23 +435,23 @@ namespace CWTools.Games
         // A token is kept only if it starts at or before the offset and is not whitespace, a
         // newline or a comment, which lets a search for the nearest earlier token pass over
         // trivia.
-        if (token.idk.idh <= this.offset)
+        if (token.span.End <= this.offset)
         {
-          PdxShaderSyntax.ShaderTokenKind kind = token.idi;
+          PdxShaderSyntax.ShaderTokenKind kind = token.kind;
           PdxShaderSyntax.ShaderTokenKind excluded = global::CWTools.Games.PdxShaderSyntax.ShaderTokenKind.Whitespace;
-          if (!kind.Equals(excluded, LanguagePrimitives.GenericEqualityComparer))
+          if (!kind.Equals(excluded))
           {
-            kind = token.idi;
+            kind = token.kind;
             excluded = global::CWTools.Games.PdxShaderSyntax.ShaderTokenKind.NewLine;
-            if (!kind.Equals(excluded, LanguagePrimitives.GenericEqualityComparer))
+            if (!kind.Equals(excluded))
             {
-              kind = token.idi;
+              kind = token.kind;
               excluded = global::CWTools.Games.PdxShaderSyntax.ShaderTokenKind.LineComment;
-              if (!kind.Equals(excluded, LanguagePrimitives.GenericEqualityComparer))
+              if (!kind.Equals(excluded))
               {
-                kind = token.idi;
+                kind = token.kind;
                 excluded = global::CWTools.Games.PdxShaderSyntax.ShaderTokenKind.BlockComment;
-                return !kind.Equals(excluded, LanguagePrimitives.GenericEqualityComparer);
+                return !kind.Equals(excluded);
               }
             }
           }
@@ -500,7 +500,7 @@ namespace CWTools.Games
       }
       public override string Invoke(PdxShaderRuntime.ShaderDeclaration declaration)
       {
-        return declaration.hne;
+        return declaration.Name;
       }
 
       internal static readonly PdxShaderFeatures.DeclarationName Instance = new PdxShaderFeatures.DeclarationName();
@@ -518,7 +518,7 @@ namespace CWTools.Games
       {
         // The kind is compared with F# structural equality, so union cases that carry data match
         // only when that data is equal too.
-        return declaration.hnf.Equals(this.kind, LanguagePrimitives.GenericEqualityComparer);
+        return declaration.Kind.Equals(this.kind);
       }
     }
     [global::System.Serializable]
@@ -546,7 +546,7 @@ namespace CWTools.Games
       {
         // The region's symbol set is turned into a list so it can be used with List.collect; the
         // set has no duplicates within one region, but they can still appear across regions.
-        return SetModule.ToList<string>(PdxShaderPreprocessor.symbols(region.ibt));
+        return SetModule.ToList<string>(PdxShaderPreprocessor.symbols(region.Condition));
       }
 
       internal static readonly PdxShaderFeatures.RegionSymbols Instance = new PdxShaderFeatures.RegionSymbols();
@@ -563,7 +563,7 @@ namespace CWTools.Games
         PdxShaderProject.ShaderSemanticSnapshot semantic = pair.Item2;
         // Symbols are collected from every presence region in the semantic snapshot; the syntax
         // snapshot in the pair is not used here.
-        return ListModule.Collect<PdxShaderPreprocessor.PresenceRegion, string>((FSharpFunc<PdxShaderPreprocessor.PresenceRegion, FSharpList<string>>)PdxShaderFeatures.RegionSymbols.Instance, semantic.hut.ibz);
+        return ListModule.Collect<PdxShaderPreprocessor.PresenceRegion, string>((FSharpFunc<PdxShaderPreprocessor.PresenceRegion, FSharpList<string>>)PdxShaderFeatures.RegionSymbols.Instance, semantic.preprocessor.regions);
       }
 
       internal static readonly PdxShaderFeatures.SnapshotRegionSymbols Instance = new PdxShaderFeatures.SnapshotRegionSymbols();

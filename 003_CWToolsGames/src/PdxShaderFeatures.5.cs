@@ -107,7 +107,7 @@ namespace CWTools.Games
         // Tags 0 and 1 share the "HLSL type" detail, tag 6 becomes a call snippet, and tag 10 is
         // shown as a macro. Every other kind falls to the default case with an "HLSL <type>"
         // detail.
-        switch (symbol.Kind.Tag)
+        switch ((int)symbol.Kind)
         {
           case 0:
           case 1:
@@ -292,13 +292,13 @@ namespace CWTools.Games
         // The remaining current-file symbols are offered only if they are file-level kinds. Any
         // other symbol in the current file whose scope is outside the cursor's chain is hidden.
         PdxShaderHlsl.HlslSymbolKind hlslSymbolKind = symbol.Kind;
-        return hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.FunctionSymbol, LanguagePrimitives.GenericEqualityComparer)
-          || hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.TypeSymbol, LanguagePrimitives.GenericEqualityComparer)
-          || hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.StructSymbol, LanguagePrimitives.GenericEqualityComparer)
-          || hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.GlobalVariableSymbol, LanguagePrimitives.GenericEqualityComparer)
-          || hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.ResourceSymbol, LanguagePrimitives.GenericEqualityComparer)
-          || hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.SamplerSymbol, LanguagePrimitives.GenericEqualityComparer)
-          || hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.MacroSymbol, LanguagePrimitives.GenericEqualityComparer);
+        return hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.FunctionSymbol)
+          || hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.TypeSymbol)
+          || hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.StructSymbol)
+          || hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.GlobalVariableSymbol)
+          || hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.ResourceSymbol)
+          || hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.SamplerSymbol)
+          || hlslSymbolKind.Equals(PdxShaderHlsl.HlslSymbolKind.MacroSymbol);
       }
     }
 
@@ -557,7 +557,7 @@ namespace CWTools.Games
       {
         PdxShaderSyntax.ShaderNodeKind kind = node.Kind;
         PdxShaderSyntax.ShaderNodeKind shaderNodeKind = PdxShaderSyntax.ShaderNodeKind.Property;
-        if (kind.Equals(shaderNodeKind, LanguagePrimitives.GenericEqualityComparer))
+        if (kind.Equals(shaderNodeKind))
         {
           return node.Key;
         }

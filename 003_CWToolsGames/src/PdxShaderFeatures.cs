@@ -250,7 +250,7 @@ public static partial class PdxShaderFeatures
             }
         }
         // The symbols are sorted by start line, then by column, to give document order.
-        return ListModule.OfSeq(symbols.OrderBy(s => (s.range.start_.line, s.range.start_.column)));
+        return ListModule.OfSeq(symbols.OrderBy(s => (s.range.Start.Line, s.range.Start.Column)));
     }
 
     public static FSharpList<ShaderDocumentLink> documentLinks(IEnumerable<Resource> resources, string filepath, string filetext)
@@ -288,11 +288,11 @@ public static partial class PdxShaderFeatures
     {
         var semantic = PdxShaderProject.semanticSnapshot(snapshot);
         var syntaxErrors = ListModule.OfSeq(
-            semantic.syntax.diagnostics.Select(d => includeProblemError(snapshot.filepath, snapshot.text, d.message, d.startOffset, d.length)));
+            semantic.syntax.diagnostics.Select(d => includeProblemError(snapshot.FilePath, snapshot.Text, d.Message, d.Span.Start, d.Span.Length)));
         var preprocessorErrors = ListModule.OfSeq(
-            semantic.preprocessor.diagnostics.Select(d => includeProblemError(snapshot.filepath, snapshot.text, d.message, d.startOffset, d.length)));
+            semantic.preprocessor.diagnostics.Select(d => includeProblemError(snapshot.FilePath, snapshot.Text, d.Message, d.Span.Start, d.Span.Length)));
         var hlslErrors = ListModule.OfSeq(
-            semantic.hlsl.diagnostics.Select(d => includeProblemError(snapshot.filepath, snapshot.text, d.message, d.startOffset, d.length)));
+            semantic.HlslIndex.diagnostics.Select(d => includeProblemError(snapshot.FilePath, snapshot.Text, d.Message, d.Span.Start, d.Span.Length)));
         return ListModule.Append(syntaxErrors, ListModule.Append(preprocessorErrors, hlslErrors));
     }
 
@@ -316,7 +316,7 @@ public static partial class PdxShaderFeatures
             // references and other node kinds are ignored.
             if (reference.packedNode.node is PdxShaderSyntax.ShaderSyntaxNode.Token token
                 && token.Item2 != null
-                && token.Item2.Value.Equals(PdxShaderSyntax.TokenKind.Identifier))
+                && token.Item2.Value.Equals(PdxShaderSyntax.ShaderTokenKind.Identifier))
             {
                 FSharpOption<string> tokenText = reference.packedNode.text;
                 if (tokenText != null)
@@ -412,4 +412,156 @@ public static partial class PdxShaderFeatures
     {
         return offset >= startOffset && offset <= startOffset + Math.Max(1, length);
     }
+
+    public sealed record ShaderSource(string path, string content);
+
+    public sealed record ShaderDocumentSymbol(string name, FSharpOption<string> detail, string kind, Position.range range);
+
+    public sealed record ShaderDocumentLink(Position.range range, string target, string tooltip = null);
+
+    public sealed record ShaderSignatureDoc(string text, string url);
+
+    public sealed record ShaderSignatureDefinition(string name, string[] parameters, string result, ShaderSignatureDoc documentation);
+
+    public sealed record ShaderSignature(ShaderSignatureDefinition Definition);
+
+    public sealed record ShaderSignatureHelp(
+        string label,
+        FSharpOption<string> name,
+        FSharpOption<int> activeParameter,
+        FSharpList<string> parameters,
+        FSharpOption<ShaderSignatureDoc> documentation);
+
+    public sealed record ShaderSemanticToken(int start, int length, int tokenType, int tokenModifiers);
+
+    public sealed record ShaderInlayHint(string label, PdxShaderSyntax.TextSpan span, string symbolId);
+
+    public sealed record ShaderRenameTarget(string name, string kind, Position.range range, FSharpList<Position.range> edits);
+
+    internal sealed partial class IncludeDocumentLink
+    {
+        public string filepath;
+
+        public string filetext;
+
+        public FSharpList<PdxShaderProject.ShaderSnapshot> snapshots;
+
+        public PdxShaderProject.ShaderSnapshot current;
+    }
+
+    internal sealed partial class ScalarTypeFormat
+    {
+        public override FSharpFunc<int, string> Invoke(PdxShaderHlsl.ScalarKind arg10)
+        {
+            FSharpFunc<int, string> a = clo1.Invoke(arg10);
+            return new ScalarTypeFormatTail(a);
+        }
+    }
+
+    [Serializable]
+    internal sealed class ParameterPlaceholderFormatTail : FSharpFunc<string, string>
+    {
+        public FSharpFunc<string, string> clo2;
+
+        internal ParameterPlaceholderFormatTail(FSharpFunc<string, string> clo2)
+        {
+            this.clo2 = clo2;
+        }
+
+        public override string Invoke(string arg20)
+        {
+            return clo2.Invoke(arg20);
+        }
+    }
+
+    /// <summary>
+    /// The current document's snapshot, and every snapshot of its compile unit paired with its
+    /// analysis: what the cross-file lookups search.
+    /// </summary>
+    internal static Tuple<PdxShaderProject.ShaderSnapshot, FSharpList<Tuple<PdxShaderProject.ShaderSnapshot, PdxShaderProject.ShaderSemanticSnapshot>>> snapshotView(IEnumerable<Resource> resources, string filepath, string filetext)
+    {
+        var collected = collectSnapshots(resources, filepath, filetext);
+        var unit = PdxShaderProject.buildCompileUnit(collected.Item1, collected.Item2);
+        return Tuple.Create(collected.Item2, ListModule.Map(SnapshotWithSemantics.Instance, unit.units));
+    }
+
+    internal static bool symbolContainsOffset(PdxShaderHlsl.HlslSymbol symbol, int offset)
+    {
+        return spanContainsOffset(offset, symbol.Span);
+    }
+
+    internal static bool rangeContainsPos(Position.range range, Position.pos pos, string filepath)
+    {
+        return string.Equals(PdxShaderProject.canonicalizePath(range.FileName), PdxShaderProject.canonicalizePath(filepath), StringComparison.OrdinalIgnoreCase)
+               && posWithinRange(pos, range);
+    }
+
+    internal static string hlslSymbolKindName(PdxShaderHlsl.HlslSymbolKind kind)
+    {
+        switch (kind)
+        {
+            case PdxShaderHlsl.HlslSymbolKind.TypeSymbol: return "type";
+            case PdxShaderHlsl.HlslSymbolKind.StructSymbol: return "struct";
+            case PdxShaderHlsl.HlslSymbolKind.GlobalVariableSymbol: return "global";
+            case PdxShaderHlsl.HlslSymbolKind.ResourceSymbol: return "resource";
+            case PdxShaderHlsl.HlslSymbolKind.SamplerSymbol: return "sampler";
+            case PdxShaderHlsl.HlslSymbolKind.Parameter: return "parameter";
+            case PdxShaderHlsl.HlslSymbolKind.FunctionSymbol: return "function";
+            case PdxShaderHlsl.HlslSymbolKind.Variable: return "variable";
+            case PdxShaderHlsl.HlslSymbolKind.Field: return "field";
+            case PdxShaderHlsl.HlslSymbolKind.Texture: return "texture";
+            case PdxShaderHlsl.HlslSymbolKind.MacroSymbol: return "macro";
+            case PdxShaderHlsl.HlslSymbolKind.VertexShader: return "vertex shader";
+            case PdxShaderHlsl.HlslSymbolKind.Shader: return "shader";
+            default: return "namespace";
+        }
+    }
+
+    /// <summary>
+    /// Adds scopeId and every scope that encloses it, so a symbol declared in an outer scope stays
+    /// visible from an inner one.
+    /// </summary>
+    internal static FSharpSet<int> addScopeWithParents(PdxShaderProject.ShaderSemanticSnapshot semantic, FSharpSet<int> acc, int scopeId)
+    {
+        var result = acc;
+        FSharpOption<int> next = FSharpOption<int>.Some(scopeId);
+        while (next != null && !result.Contains(next.Value))
+        {
+            var id = next.Value;
+            result = result.Add(id);
+            var scope = semantic.HlslIndex.Scopes.FirstOrDefault(s => s.Id == id);
+            next = scope?.Parent;
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Outside a string the value is inserted with its quotes; inside one, as it is.
+    /// </summary>
+    internal static CompletionResponse referenceCompletion(bool needsQuotes, string value, string detail)
+    {
+        return needsQuotes
+            ? CompletionResponse.NewSnippet(value, "\"" + value + "\"", FSharpOption<string>.Some(detail), null, CompletionCategory.Value)
+            : CompletionResponse.NewDetailed(value, FSharpOption<string>.Some(detail), null, CompletionCategory.Value);
+    }
+
+    internal static FSharpList<string> hlslTypes => throw new NotImplementedException();
+
+    internal static FSharpList<ShaderSignature> stdTypeSignatures(string type, string label) => throw new NotImplementedException();
+
+    internal static FSharpList<ShaderSignature> stdFunctionSignatures(string name, FSharpOption<int> arity) => throw new NotImplementedException();
+
+    internal static FSharpList<Position.range> foldingRangesFromSyntax(string filepath, string filetext, PdxShaderSyntax.ShaderSyntaxNode root) => throw new NotImplementedException();
+
+    internal static FSharpList<Position.range> selectionRangesAt(string filepath, string filetext, int offset, PdxShaderSyntax.ShaderSyntaxNode root) => throw new NotImplementedException();
+
+    internal static FSharpList<PdxShaderSyntax.TextSpan> tokenSpansOf(PdxShaderSyntax.ShaderSyntaxNode root) => throw new NotImplementedException();
+
+    internal static bool ShouldDecreaseIndent(string line, string leadingComment) => throw new NotImplementedException();
+
+    internal static bool ShouldIncreaseIndent(string line, string leadingComment) => throw new NotImplementedException();
+
+    internal static string NormalizeFormattedLine(string line, string leadingComment, bool insertSpaces, int tabSize) => throw new NotImplementedException();
+
+    internal static FSharpList<Tuple<string, string, PdxShaderSyntax.TextSpan>> outerDefinitions(PdxShaderProject.ShaderSnapshot snapshot) => throw new NotImplementedException();
 }

@@ -55,12 +55,12 @@ namespace CWTools.Games
                         FSharpFunc<ValueTuple<Entity, Lazy<T>>, Entity>.FromConverter(t => t.Item1),
                         res.AllEntities.Invoke(null))));
 
-            // Each entity is keyed by its filename. If two entities share a filename,
-            // MapModule.OfList keeps the later one.
+            // Each entity is keyed by its file path, as every lookup below expects. If two entities
+            // share a path, MapModule.OfList keeps the later one.
             var entitiesByFile = MapModule.OfList(
                 ListModule.Map(
                     FSharpFunc<Entity, Tuple<string, Entity>>.FromConverter(
-                        e => Tuple.Create(e.filename, e)),
+                        e => Tuple.Create(e.filepath, e)),
                     allEntities));
 
             var variablesByFile = MapModule.Map(
@@ -73,7 +73,7 @@ namespace CWTools.Games
             var variablesByName = MapModule.OfSeq(
                 SeqModule.DistinctBy(
                     FSharpFunc<Tuple<string, string>, string>.FromConverter(t => t.Item1),
-                    SeqModule.Collect(
+                    SeqModule.Collect<Entity, IEnumerable<Tuple<string, string>>, Tuple<string, string>>(
                         FSharpFunc<Entity, IEnumerable<Tuple<string, string>>>.FromConverter(
                             x => MapModule.ToSeq(variablesInEntity(x))),
                         SeqModule.Filter(

@@ -1,0 +1,11 @@
+using System;
+using Microsoft.FSharp.Core;
+
+namespace CWTools.Games
+{
+    public static class PdxShaderPaths
+    {
+        public static FSharpFunc<string, bool> isShaderFile { get; } =
+            FuncConvert.FromFunc<string, bool>(path => throw new NotImplementedException());
+    }
+}
