@@ -551,17 +551,95 @@ public static partial class PdxShaderFeatures
 
     internal static FSharpList<ShaderSignature> stdFunctionSignatures(string name, FSharpOption<int> arity) => throw new NotImplementedException();
 
-    internal static FSharpList<Position.range> foldingRangesFromSyntax(string filepath, string filetext, PdxShaderSyntax.ShaderSyntaxNode root) => throw new NotImplementedException();
+    /// <summary>
+    /// Blocks and [[ ]] regions fold; one that fits on a single line has nothing to fold.
+    /// </summary>
+    internal static FSharpList<Position.range> foldingRangesFromSyntax(string filepath, string filetext, PdxShaderSyntax.ShaderSyntaxNode root)
+    {
+        return ListModule.OfSeq(
+            syntaxNodes(root)
+                .Where(node => node is PdxShaderSyntax.ShaderSyntaxNode.BlockHeader || node.Kind == PdxShaderSyntax.ShaderNodeKind.HlslRegion)
+                .Select(node => rangeBetweenOffsets(filepath, filetext, node.Span.Start, node.Span.End))
+                .Where(range => range.EndLine > range.StartLine));
+    }
 
-    internal static FSharpList<Position.range> selectionRangesAt(string filepath, string filetext, int offset, PdxShaderSyntax.ShaderSyntaxNode root) => throw new NotImplementedException();
+    /// <summary>The node and everything below it, in document order.</summary>
+    internal static IEnumerable<PdxShaderSyntax.ShaderSyntaxNode> syntaxNodes(PdxShaderSyntax.ShaderSyntaxNode node)
+    {
+        return new[] { node }.Concat(node.children.SelectMany(syntaxNodes));
+    }
 
-    internal static FSharpList<PdxShaderSyntax.TextSpan> tokenSpansOf(PdxShaderSyntax.ShaderSyntaxNode root) => throw new NotImplementedException();
+    /// <summary>
+    /// Innermost first, as an editor widens a selection step by step; a child with its parent's
+    /// exact extent adds no step.
+    /// </summary>
+    internal static FSharpList<Position.range> selectionRangesAt(string filepath, string filetext, int offset, PdxShaderSyntax.ShaderSyntaxNode root)
+    {
+        return ListModule.OfSeq(
+            containingNodePath(offset, root)
+                .Select(node => node.Span)
+                .Distinct()
+                .Reverse()
+                .Select(span => rangeBetweenOffsets(filepath, filetext, span.Start, span.End)));
+    }
 
-    internal static bool ShouldDecreaseIndent(string line, string leadingComment) => throw new NotImplementedException();
+    /// <summary>
+    /// The comments' spans: the formatter takes their text as it is and never reads braces in them.
+    /// </summary>
+    internal static FSharpList<PdxShaderSyntax.TextSpan> tokenSpansOf(PdxShaderSyntax.ShaderSyntaxNode root)
+    {
+        return ListModule.OfSeq(
+            syntaxNodes(root)
+                .OfType<PdxShaderSyntax.ShaderSyntaxNode.Token>()
+                .Where(token => token.Item2 != null
+                                && (token.Item2.Value == PdxShaderSyntax.ShaderTokenKind.LineComment || token.Item2.Value == PdxShaderSyntax.ShaderTokenKind.BlockComment))
+                .Select(token => token.Span));
+    }
 
-    internal static bool ShouldIncreaseIndent(string line, string leadingComment) => throw new NotImplementedException();
+    /// <summary>The line without its comment and without the insides of its strings.</summary>
+    internal static string codeOfLine(string line, string leadingComment)
+    {
+        var commentAt = leadingComment.Length == 0 ? -1 : line.IndexOf(leadingComment, StringComparison.Ordinal);
+        var code = commentAt < 0 ? line : line.Remove(commentAt, leadingComment.Length);
+        return System.Text.RegularExpressions.Regex.Replace(code, "\"[^\"]*\"?", "\"\"");
+    }
 
-    internal static string NormalizeFormattedLine(string line, string leadingComment, bool insertSpaces, int tabSize) => throw new NotImplementedException();
+    internal static bool ShouldDecreaseIndent(string line, string leadingComment)
+    {
+        var code = codeOfLine(line, leadingComment).TrimStart();
+        return code.StartsWith("}", StringComparison.Ordinal) || code.StartsWith("]]", StringComparison.Ordinal);
+    }
 
-    internal static FSharpList<Tuple<string, string, PdxShaderSyntax.TextSpan>> outerDefinitions(PdxShaderProject.ShaderSnapshot snapshot) => throw new NotImplementedException();
+    /// <summary>
+    /// A line opens a level when it opens more than it closes, a leading closer aside: that one
+    /// was already taken off before the line, so "} else {" opens again.
+    /// </summary>
+    internal static bool ShouldIncreaseIndent(string line, string leadingComment)
+    {
+        var code = codeOfLine(line, leadingComment);
+        var opens = code.Count(c => c == '{') + (code.Length - code.Replace("[[", "").Length) / 2;
+        var closes = code.Count(c => c == '}') + (code.Length - code.Replace("]]", "").Length) / 2;
+        return opens - closes + (ShouldDecreaseIndent(line, leadingComment) ? 1 : 0) > 0;
+    }
+
+    /// <summary>
+    /// The indentation is the caller's to give, so the line loses its own at both ends; the rest,
+    /// comments included, stays as written.
+    /// </summary>
+    internal static string NormalizeFormattedLine(string line, string leadingComment, bool insertSpaces, int tabSize)
+    {
+        return line.Trim();
+    }
+
+    /// <summary>
+    /// The named blocks as (keyword, name, span of the name): a rename edits the name only.
+    /// </summary>
+    internal static FSharpList<Tuple<string, string, PdxShaderSyntax.TextSpan>> outerDefinitions(PdxShaderProject.ShaderSnapshot snapshot)
+    {
+        return ListModule.OfSeq(
+            syntaxNodes(PdxShaderProject.semanticSnapshot(snapshot).syntax.root)
+                .OfType<PdxShaderSyntax.ShaderSyntaxNode.BlockHeader>()
+                .Where(block => block.Item.name != null && block.children.Head is PdxShaderSyntax.ShaderSyntaxNode.Token)
+                .Select(block => Tuple.Create(block.Item.keyword, block.Item.name.Value, block.children.Head.Span)));
+    }
 }
