@@ -14,7 +14,7 @@ namespace CWTools.Games
             "WriteMask", "DepthEnable", "DepthWriteEnable", "DepthWriteMask", "DepthFunction", "StencilEnable",
             "StencilRef", "FrontStencilFunc", "FrontStencilPassOp", "FillMode", "CullMode", "FrontCCW", "DepthBias",
             "SlopeScaleDepthBias", "MagFilter", "MinFilter", "MipFilter", "SampleModeU", "SampleModeV", "SampleModeW",
-            "AddressU", "AddressV", "AddressW", "MaxAnisotropy", "MipMapLodBias", "BorderColor", "Shared", "Sampler");
+            "AddressU", "AddressV", "AddressW", "MaxAnisotropy", "MipMapLodBias", "BorderColor", "Shared");
 
         /// <summary>Engine defines that carry a value the shader reads.</summary>
         public static FSharpSet<string> StdOptionValuePreprocs { get; } = set(
