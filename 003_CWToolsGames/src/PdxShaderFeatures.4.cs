@@ -516,8 +516,7 @@ namespace CWTools.Games
       }
       public override bool Invoke(PdxShaderRuntime.ShaderDeclaration declaration)
       {
-        // The kind is compared with F# structural equality, so union cases that carry data match
-        // only when that data is equal too.
+        // The kind is a plain enum, so equal kinds match and nothing else is compared.
         return declaration.Kind.Equals(this.kind);
       }
     }
