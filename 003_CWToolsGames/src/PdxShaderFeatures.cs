@@ -545,11 +545,99 @@ public static partial class PdxShaderFeatures
             : CompletionResponse.NewDetailed(value, FSharpOption<string>.Some(detail), null, CompletionCategory.Value);
     }
 
-    internal static FSharpList<string> hlslTypes => throw new NotImplementedException();
+    /// <summary>
+    /// Scalars, their vectors and matrices, and the object types HLSL code declares: what is
+    /// coloured and completed as a type, and what gets constructor-style signatures.
+    /// </summary>
+    internal static FSharpList<string> hlslTypes { get; } = ListModule.OfSeq(
+        new[] { "bool", "int", "uint", "half", "float", "double" }
+            .SelectMany(s => new[] { s }
+                .Concat(Enumerable.Range(2, 3).Select(n => s + n))
+                .Concat(Enumerable.Range(1, 4).SelectMany(r => Enumerable.Range(1, 4).Select(c => s + r + "x" + c))))
+            .Concat(new[]
+            {
+                "matrix", "vector", "void", "Texture1D", "Texture2D", "Texture3D", "TextureCube", "Texture2DArray",
+                "Texture2DMS", "TextureCubeArray", "RWTexture2D", "Buffer", "StructuredBuffer", "sampler", "sampler2D",
+                "sampler3D", "samplerCUBE", "sampler2DShadow", "SamplerState", "SamplerComparisonState"
+            }));
 
-    internal static FSharpList<ShaderSignature> stdTypeSignatures(string type, string label) => throw new NotImplementedException();
+    /// <summary>
+    /// One constructor per scalar, vector or matrix type: float4 takes x, y, z, w; float3x3 its
+    /// three rows. Other types construct nothing.
+    /// </summary>
+    internal static FSharpList<ShaderSignature> stdTypeSignatures(string type, string label)
+    {
+        var scalar = new[] { "bool", "int", "uint", "half", "float", "double" }
+            .FirstOrDefault(s => type.StartsWith(s, StringComparison.Ordinal) && (type.Length == s.Length || char.IsDigit(type[s.Length])));
+        if (scalar == null) return FSharpList<ShaderSignature>.Empty;
+        var shape = type.Substring(scalar.Length);
+        string[] parameters;
+        string page;
+        if (shape.Length == 0) { parameters = new[] { "x" }; page = "scalar"; }
+        else if (shape.Length == 1 && shape[0] >= '1' && shape[0] <= '4') { parameters = new[] { "x", "y", "z", "w" }.Take(shape[0] - '0').ToArray(); page = "vector"; }
+        else if (shape.Length == 3 && shape[1] == 'x' && shape[0] >= '1' && shape[0] <= '4') { parameters = Enumerable.Range(0, shape[0] - '0').Select(r => "row" + r).ToArray(); page = "matrix"; }
+        else return FSharpList<ShaderSignature>.Empty;
+        var doc = new ShaderSignatureDoc("Constructs a " + type + " from " + string.Join(", ", parameters) + ".",
+            "https://learn.microsoft.com/windows/win32/direct3dhlsl/dx-graphics-hlsl-" + page);
+        return ListModule.OfSeq(new[] { new ShaderSignature(new ShaderSignatureDefinition(label, parameters, type, doc)) });
+    }
 
-    internal static FSharpList<ShaderSignature> stdFunctionSignatures(string name, FSharpOption<int> arity) => throw new NotImplementedException();
+    /// <summary>name, parameters, result, documentation: the intrinsics signature help knows.</summary>
+    private static readonly string[][] stdFunctionTable =
+    {
+        new[] { "mul", "x, y", "matrix", "Multiplies x and y using matrix math." },
+        new[] { "dot", "x, y", "float", "Returns the dot product of two vectors." },
+        new[] { "cross", "x, y", "float3", "Returns the cross product of two 3D vectors." },
+        new[] { "normalize", "x", "T", "Returns x scaled to unit length." },
+        new[] { "lerp", "x, y, s", "T", "Linear interpolation: x + s * (y - x)." },
+        new[] { "saturate", "x", "T", "Clamps x to the range [0, 1]." },
+        new[] { "clamp", "x, min, max", "T", "Clamps x to the range [min, max]." },
+        new[] { "pow", "x, y", "T", "Returns x raised to the power y." },
+        new[] { "abs", "x", "T", "Returns the absolute value of x." },
+        new[] { "min", "x, y", "T", "Returns the smaller of x and y." },
+        new[] { "max", "x, y", "T", "Returns the larger of x and y." },
+        new[] { "length", "x", "float", "Returns the length of the vector x." },
+        new[] { "distance", "x, y", "float", "Returns the distance between two points." },
+        new[] { "sqrt", "x", "T", "Returns the square root of x." },
+        new[] { "rsqrt", "x", "T", "Returns 1 / sqrt(x)." },
+        new[] { "exp", "x", "T", "Returns e raised to the power x." },
+        new[] { "exp2", "x", "T", "Returns 2 raised to the power x." },
+        new[] { "log", "x", "T", "Returns the natural logarithm of x." },
+        new[] { "log2", "x", "T", "Returns the base-2 logarithm of x." },
+        new[] { "frac", "x", "T", "Returns the fractional part of x." },
+        new[] { "floor", "x", "T", "Returns the largest integer not greater than x." },
+        new[] { "ceil", "x", "T", "Returns the smallest integer not less than x." },
+        new[] { "round", "x", "T", "Rounds x to the nearest integer." },
+        new[] { "step", "y, x", "T", "Returns 1 where x >= y, else 0." },
+        new[] { "smoothstep", "min, max, x", "T", "Returns a smooth Hermite interpolation between 0 and 1 for x in [min, max]." },
+        new[] { "sin", "x", "T", "Returns the sine of x." },
+        new[] { "cos", "x", "T", "Returns the cosine of x." },
+        new[] { "tan", "x", "T", "Returns the tangent of x." },
+        new[] { "atan2", "y, x", "T", "Returns the arctangent of y / x." },
+        new[] { "fmod", "x, y", "T", "Returns the floating-point remainder of x / y." },
+        new[] { "sign", "x", "T", "Returns -1, 0 or 1 by the sign of x." },
+        new[] { "reflect", "i, n", "T", "Reflects the incident vector i about the normal n." },
+        new[] { "refract", "i, n, eta", "T", "Refracts the incident vector i through the normal n with ratio eta." },
+        new[] { "ddx", "x", "T", "Returns the partial derivative of x along the screen x axis." },
+        new[] { "ddy", "x", "T", "Returns the partial derivative of x along the screen y axis." },
+        new[] { "tex2D", "s, t", "float4", "Samples a 2D texture." },
+        new[] { "tex2Dlod", "s, t", "float4", "Samples a 2D texture at the mip level in t.w." },
+        new[] { "texCUBE", "s, t", "float4", "Samples a cube texture." },
+        new[] { "transpose", "x", "matrix", "Returns the transpose of the matrix x." },
+        new[] { "any", "x", "bool", "True if any component of x is non-zero." },
+        new[] { "all", "x", "bool", "True if every component of x is non-zero." }
+    };
+
+    /// <summary>The intrinsics called name, with arity parameters when it is given.</summary>
+    internal static FSharpList<ShaderSignature> stdFunctionSignatures(string name, FSharpOption<int> arity)
+    {
+        return ListModule.OfSeq(stdFunctionTable
+            .Where(row => row[0] == name)
+            .Select(row => new ShaderSignatureDefinition(row[0], row[1].Split(", "), row[2],
+                new ShaderSignatureDoc(row[3], "https://learn.microsoft.com/windows/win32/direct3dhlsl/dx-graphics-hlsl-" + row[0].ToLowerInvariant())))
+            .Where(definition => arity == null || definition.parameters.Length == arity.Value)
+            .Select(definition => new ShaderSignature(definition)));
+    }
 
     /// <summary>
     /// Blocks and [[ ]] regions fold; one that fits on a single line has nothing to fold.
