@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 
 namespace CWTools.Games
 {
@@ -7,7 +9,11 @@ namespace CWTools.Games
         /// <summary>The shader files under root, recursively; none when root does not exist.</summary>
         public static string[] scanShaderRoot(string root)
         {
-            throw new NotImplementedException();
+            if (!Directory.Exists(root)) return Array.Empty<string>();
+            return Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
+                .Where(PdxShaderPaths.isShaderFile.Invoke)
+                .OrderBy(path => path, StringComparer.Ordinal)
+                .ToArray();
         }
     }
 }

@@ -6,6 +6,7 @@ namespace CWTools.Games
     public static class PdxShaderPaths
     {
         public static FSharpFunc<string, bool> isShaderFile { get; } =
-            FuncConvert.FromFunc<string, bool>(path => throw new NotImplementedException());
+            FuncConvert.FromFunc<string, bool>(path =>
+                path.EndsWith(".shader", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".fxh", StringComparison.OrdinalIgnoreCase));
     }
 }
