@@ -9,7 +9,7 @@ namespace CWTools.Games
 
         /// <summary>The keys of the DSL's properties.</summary>
         public static FSharpSet<string> StdPropertyNames { get; } = set(
-            "Input", "Output", "Code", "ConstantBuffers", "Defines", "Index", "Type", "File", "MainCode",
+            "Input", "Output", "Code", "ConstantBuffers", "Defines", "Index", "Type", "File",
             "BlendEnable", "AlphaTest", "SourceBlend", "DestBlend", "BlendOp", "SourceAlpha", "DestAlpha", "BlendOpAlpha",
             "WriteMask", "DepthEnable", "DepthWriteEnable", "DepthWriteMask", "DepthFunction", "StencilEnable",
             "StencilRef", "FrontStencilFunc", "FrontStencilPassOp", "FillMode", "CullMode", "FrontCCW", "DepthBias",
