@@ -13,7 +13,7 @@ public class ShaderHlslTests
         analyze(Path, PdxShaderSyntax.parse(Path, text));
 
     [Fact]
-    public void InlayHintsLabelFunctionsStructsVariablesAndParameters()
+    public void inlayHints_label_functions_structs_variables_and_parameters()
     {
         var text = "Code [[\nstruct VS_OUT { float4 pos : SV_POSITION; };\nfloat4 Shade(in float3 n, float k) : SV_Target\n{\n    float3 d = n * k;\n    return float4(d, 1);\n}\n]]";
         var hints = PdxShaderFeatures.inlayHints(Path, text)
@@ -22,7 +22,7 @@ public class ShaderHlslTests
     }
 
     [Fact]
-    public void ScopesNestAndReferencesResolveToTheInnermostVisibleSymbol()
+    public void scopes_nest_and_references_resolve_to_the_innermost_visible_symbol()
     {
         var text = "Code [[\n#define USE_FOG 1\nTexture2D Tex : register(t0);\nSamplerState Samp;\nstatic const float k = 1.0;\n"
                    + "float f(float x) { float k = x; for (int i = 0; i < 2; i++) { k += mul(k, i); } return lerp(k, x, Tex.Sample(Samp, x).r); }\n"
@@ -73,7 +73,7 @@ public class ShaderHlslTests
     }
 
     [Fact]
-    public void UnbalancedBracketsInsideARegionAreReported()
+    public void unbalanced_brackets_inside_a_region_are_reported()
     {
         var text = "Code [[\nfloat f(float a[2]) { return g(a[0]; }\n}\nfloat h( { c]; }\n]]";
         var got = Analyze(text).diagnostics.Select(d => (d.Code, d.Message, text.Substring(d.Span.Start, d.Span.Length)));
