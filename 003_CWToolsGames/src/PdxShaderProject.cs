@@ -268,101 +268,84 @@ namespace CWTools.Games
         /// </summary>
         public abstract class IncludeProblem
         {
+            public readonly string _includingPath;
+            public readonly int _start;
+            public readonly int _length;
+
+            private IncludeProblem(string includingPath, int start, int length)
+            {
+                _includingPath = includingPath;
+                _start = start;
+                _length = length;
+            }
+
             public abstract int Tag { get; }
             public abstract string message { get; }
-            public abstract int startOffset { get; }
-            public abstract int length { get; }
+            public int startOffset => _start;
+            public int length => _length;
             public virtual FSharpOption<FSharpList<string>> cycle => null;
 
             public sealed class MissingInclude : IncludeProblem
             {
-                public readonly string _includingPath;
                 public readonly string _target;
-                public readonly int _start;
-                public readonly int _length;
 
                 public MissingInclude(string includingPath, string target, int start, int length)
+                    : base(includingPath, start, length)
                 {
-                    _includingPath = includingPath;
                     _target = target;
-                    _start = start;
-                    _length = length;
                 }
 
                 public override int Tag => 0;
                 public override string message => $"Include file \"{_target}\" is not loaded";
-                public override int startOffset => _start;
-                public override int length => _length;
             }
 
             public sealed class AmbiguousInclude : IncludeProblem
             {
-                public readonly string _includingPath;
                 public readonly string _target;
-                public readonly int _start;
-                public readonly int _length;
                 public readonly FSharpList<string> _candidates;
 
                 public AmbiguousInclude(string includingPath, string target, int start, int length, FSharpList<string> candidates)
+                    : base(includingPath, start, length)
                 {
-                    _includingPath = includingPath;
                     _target = target;
-                    _start = start;
-                    _length = length;
                     _candidates = candidates;
                 }
 
                 public override int Tag => 1;
                 public override string message => $"Include file \"{_target}\" is ambiguous ({_candidates.Length} candidates: {string.Join(", ", _candidates)})";
-                public override int startOffset => _start;
-                public override int length => _length;
             }
 
             public sealed class CyclicInclude : IncludeProblem
             {
-                public readonly string _includingPath;
-                public readonly int _start;
-                public readonly int _length;
                 public readonly FSharpList<string> _cyclePath;
 
                 public CyclicInclude(string includingPath, int start, int length, FSharpList<string> cyclePath)
+                    : base(includingPath, start, length)
                 {
-                    _includingPath = includingPath;
-                    _start = start;
-                    _length = length;
                     _cyclePath = cyclePath;
                 }
 
                 public override int Tag => 2;
                 public override string message => "Include cycle detected: " + string.Join(" -> ", _cyclePath);
-                public override int startOffset => _start;
-                public override int length => _length;
                 public override FSharpOption<FSharpList<string>> cycle => FSharpOption<FSharpList<string>>.Some(_cyclePath);
             }
 
             public sealed class IncludeBudgetExceeded : IncludeProblem
             {
-                public readonly string _includingPath;
                 public readonly string _target;
-                public readonly int _start;
-                public readonly int _length;
                 public readonly string _budget;
                 public readonly int _limit;
 
                 public IncludeBudgetExceeded(string includingPath, string target, int start, int length, string budget, int limit)
+                    : base(includingPath, start, length)
                 {
-                    _includingPath = includingPath;
                     _target = target;
-                    _start = start;
-                    _length = length;
                     _budget = budget;
                     _limit = limit;
                 }
 
                 public override int Tag => 3;
                 public override string message => $"Include {_budget} budget exceeded while resolving \"{_target}\" (limit {_limit})";
-                public override int startOffset => _start;
-                public override int length => _length;
             }
         }
 
