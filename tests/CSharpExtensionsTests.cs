@@ -23,5 +23,6 @@ public class DocumentStoreHelperTests
         Assert.Equal("", DocumentStoreHelper.GetTextAtPosition(text, 1, 0));
         Assert.Equal("", DocumentStoreHelper.GetTextAtPosition(text, 7, 0));
         Assert.Equal("", DocumentStoreHelper.GetTextAtPosition(text, 0, 4));
+        Assert.Equal("", DocumentStoreHelper.GetTextAtPosition("namespace = my_events\ncountry_event = {", 1, -1));
     }
 }

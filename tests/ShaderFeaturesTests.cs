@@ -70,5 +70,10 @@ public class ShaderFeaturesTests
         Assert.Equal(formatted, PdxShaderFeatures.formatDocument(true, 4, Path, formatted));
         Assert.Equal(expected.Replace("\r\n", "\n").Replace("        ", "\t\t").Replace("    ", "\t"),
             PdxShaderFeatures.formatDocument(false, 4, Path, text.Replace("\r\n", "\n")));
+        // A line that closes more than it opens, closer not first, lowers the level too.
+        var trailingCloser = "Effect X {\nVertexShader = \"VS_A\"\nBlendState = { A = yes\nB = no }\n}\nCode\n[[\nfloat f() { return 1; }\n]]";
+        var trailingExpected = "Effect X {\n    VertexShader = \"VS_A\"\n    BlendState = { A = yes\n    B = no }\n}\nCode\n[[\n    float f() { return 1; }\n]]";
+        Assert.Equal(trailingExpected, PdxShaderFeatures.formatDocument(true, 4, Path, trailingCloser));
+        Assert.Equal(trailingExpected, PdxShaderFeatures.formatDocument(true, 4, Path, trailingExpected));
     }
 }

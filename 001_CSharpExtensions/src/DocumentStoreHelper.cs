@@ -42,7 +42,7 @@ public static class DocumentStoreHelper
         }
 
         // Find end of word
-        for (var i = targetPos; i < targetLine.Length; i++)
+        for (var i = targetPos; i >= 0 && i < targetLine.Length; i++)
         {
             if (delimiters.Contains(targetLine[i]))
                 break;

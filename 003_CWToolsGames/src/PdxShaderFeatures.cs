@@ -692,22 +692,32 @@ public static partial class PdxShaderFeatures
         return System.Text.RegularExpressions.Regex.Replace(code, "\"[^\"]*\"?", "\"\"");
     }
 
+    /// <summary>
+    /// A line lowers the level when it starts with a closer or closes more than it opens, so
+    /// "B = no }" ends its block as a "}" line would.
+    /// </summary>
     internal static bool ShouldDecreaseIndent(string line, string leadingComment)
     {
         var code = codeOfLine(line, leadingComment).TrimStart();
-        return code.StartsWith("}", StringComparison.Ordinal) || code.StartsWith("]]", StringComparison.Ordinal);
+        return code.StartsWith("}", StringComparison.Ordinal) || code.StartsWith("]]", StringComparison.Ordinal)
+               || openersLessClosers(code) < 0;
     }
 
     /// <summary>
-    /// A line opens a level when it opens more than it closes, a leading closer aside: that one
-    /// was already taken off before the line, so "} else {" opens again.
+    /// A line opens a level when it opens more than it closes, counting the level already taken
+    /// off before the line as one closer undone, so "} else {" opens again.
     /// </summary>
     internal static bool ShouldIncreaseIndent(string line, string leadingComment)
     {
         var code = codeOfLine(line, leadingComment);
+        return openersLessClosers(code) + (ShouldDecreaseIndent(line, leadingComment) ? 1 : 0) > 0;
+    }
+
+    private static int openersLessClosers(string code)
+    {
         var opens = code.Count(c => c == '{') + (code.Length - code.Replace("[[", "").Length) / 2;
         var closes = code.Count(c => c == '}') + (code.Length - code.Replace("]]", "").Length) / 2;
-        return opens - closes + (ShouldDecreaseIndent(line, leadingComment) ? 1 : 0) > 0;
+        return opens - closes;
     }
 
     /// <summary>
