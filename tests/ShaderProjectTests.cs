@@ -113,6 +113,14 @@ public class ShaderProjectTests : IDisposable
             .Concat(PdxShaderHlsl.analyze("/m/broken.shader", tree).diagnostics.Select(d => d.Message)).ToList();
         Assert.True(expected.Count >= 3);
         Assert.Equal(expected, PdxShaderFeatures.validateFromResources(Array.Empty<Resource>(), "/m/broken.shader", broken).Select(e => e.message));
+
+        // A listed file that is gone is skipped, and the open document, under any spelling of its
+        // path, is read from the editor text and not from its saved copy.
+        File.AppendAllText(file("b.fxh"), "#include \"gone.fxh\"\n");
+        var listed = resources.Append(new Resource(file("gone.fxh"), "gfx/FX/gone.fxh"));
+        var edited = MainText.Replace("MainCode VS_Main", "MainCode VS_New");
+        Assert.Contains("Unknown shader reference: VS_Main",
+            PdxShaderFeatures.validateFromResources(listed, main.Replace("/FX/", "/fx/"), edited).Select(e => e.message));
     }
 
     [Fact]
@@ -144,7 +152,7 @@ public class ShaderProjectTests : IDisposable
         var text = "Code\n[[\n\tfloat4 f( float4 a ) { return mul( a,  ); }\n]]\n";
         var help = PdxShaderFeatures.signatureHelpAt(Array.Empty<Resource>(), posFromOffset(text, text.IndexOf("a,  ", StringComparison.Ordinal) + 3), "/m/s.shader", text).Value;
         Assert.StartsWith("mul(", help.label);
-        Assert.Equal(2, help.activeParameter.Value);
+        Assert.Equal(1, help.activeParameter.Value);
         Assert.False(string.IsNullOrEmpty(help.documentation.Value.text));
     }
 

@@ -109,7 +109,16 @@ public static partial class PdxShaderFeatures
         {
             fileTextCache.Clear();
         }
-        var text = File.ReadAllText(filepath);
+        string text;
+        try
+        {
+            text = File.ReadAllText(filepath);
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+        {
+            // A locked or just deleted file is skipped like a missing one, so it fails no request.
+            return null;
+        }
         fileTextCache[filepath] = (info.LastWriteTimeUtc, info.Length, text);
         return FSharpOption<string>.Some(text);
     }
@@ -164,11 +173,15 @@ public static partial class PdxShaderFeatures
         {
             var path = PdxShaderProject.canonicalizePath(r.filepath);
             var name = fileName(path);
-            if (includeNames.Contains(name))
+            // The open document is skipped here too, since its editor text stands in for the saved file.
+            if (includeNames.Contains(name) && !string.Equals(path, normalizedPath, StringComparison.OrdinalIgnoreCase))
             {
-                // This read goes straight to disk, not through the text cache, so a missing or
-                // locked file throws here and fails the whole collection.
-                fromWorkspace.Add(PdxShaderProject.createSnapshot(PdxShaderProject.ShaderOrigin.RuntimeInclude, path, path, File.ReadAllText(r.filepath)));
+                // Read through the text cache like the loop above, so a missing or locked file is skipped.
+                var content = readShaderFileText(r.filepath);
+                if (content != null)
+                {
+                    fromWorkspace.Add(PdxShaderProject.createSnapshot(PdxShaderProject.ShaderOrigin.RuntimeInclude, path, path, content.Value));
+                }
             }
         }
 
