@@ -154,6 +154,12 @@ public class ShaderProjectTests : IDisposable
         Assert.StartsWith("mul(", help.label);
         Assert.Equal(1, help.activeParameter.Value);
         Assert.False(string.IsNullOrEmpty(help.documentation.Value.text));
+
+        // The active parameter is the argument the cursor is in, not the count of those written.
+        text = "Code\n[[\n\tfloat4 g( float4 v, float h ) { return float4(v.x, h, v.z, 1.0); }\n]]\n";
+        int activeAt(int offset) => PdxShaderFeatures.signatureHelpAt(Array.Empty<Resource>(), posFromOffset(text, offset), "/m/s.shader", text).Value.activeParameter.Value;
+        Assert.Equal(0, activeAt(text.IndexOf("v.x", StringComparison.Ordinal) + 1));
+        Assert.Equal(1, activeAt(text.IndexOf("h, v.z", StringComparison.Ordinal) + 1));
     }
 
     [Fact]

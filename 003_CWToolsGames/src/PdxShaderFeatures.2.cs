@@ -121,7 +121,7 @@ namespace CWTools.Games
               ? FSharpOption<ShaderSignatureHelp>.Some(new ShaderSignatureHelp(
                   signature.Definition.name + "(" + string.Join(", ", signature.Definition.parameters) + ") : " + signature.Definition.result,
                   FSharpOption<string>.Some(reference.Name),
-                  FSharpOption<int>.Some(Math.Max(0, Math.Min(reference.Arguments.Length, signature.Definition.parameters.Length - 1))),
+                  FSharpOption<int>.Some(Math.Max(0, Math.Min(ListModule.Filter(FuncConvert.FromFunc<TextSpan, bool>(argument => argument.End < offset && filetext.IndexOf(',', argument.End, offset - argument.End) >= 0), reference.Arguments).Length, signature.Definition.parameters.Length - 1))),
                   ListModule.OfArray(signature.Definition.parameters),
                   FSharpOption<ShaderSignatureDoc>.Some(new ShaderSignatureDoc(signature.Definition.documentation.text, signature.Definition.documentation.url))))
               : null),
