@@ -13,22 +13,22 @@ namespace CWTools.Games
     internal sealed class ParameterPlaceholderFormat : FSharpFunc<int, FSharpFunc<string, string>>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public FSharpFunc<int, FSharpFunc<string, string>> clo1;
+      public FSharpFunc<int, FSharpFunc<string, string>> inner;
 
       [DebuggerNonUserCode]
-      internal ParameterPlaceholderFormat(FSharpFunc<int, FSharpFunc<string, string>> clo1)
+      internal ParameterPlaceholderFormat(FSharpFunc<int, FSharpFunc<string, string>> inner)
       {
-        this.clo1 = clo1;
+        this.inner = inner;
       }
 
       /// <summary>
       /// Applies the first printf argument and wraps the rest, so the format's two arguments can be
       /// supplied one at a time.
       /// </summary>
-      public override FSharpFunc<string, string> Invoke(int arg10)
+      public override FSharpFunc<string, string> Invoke(int value)
       {
-        FSharpFunc<string, string> a = clo1.Invoke(arg10);
-        return new PdxShaderFeatures.ParameterPlaceholderFormatTail(a);
+        FSharpFunc<string, string> next = inner.Invoke(value);
+        return new PdxShaderFeatures.ParameterPlaceholderFormatTail(next);
       }
     }
 
@@ -46,8 +46,8 @@ namespace CWTools.Games
       /// </summary>
       public override string Invoke(int index, PdxShaderHlsl.HlslParameter parameter)
       {
-        FSharpFunc<int, FSharpFunc<string, string>> a = PrintfModule.PrintFormatToStringThen<FSharpFunc<int, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<int, FSharpFunc<string, string>>, Unit, string, string, Tuple<int, string>>("${%d:%s}"));
-        return FSharpFunc<int, string>.InvokeFast<string>(new PdxShaderFeatures.ParameterPlaceholderFormat(a), index + 1, parameter.Name);
+        FSharpFunc<int, FSharpFunc<string, string>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<int, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<int, FSharpFunc<string, string>>, Unit, string, string, Tuple<int, string>>("${%d:%s}"));
+        return FSharpFunc<int, string>.InvokeFast<string>(new PdxShaderFeatures.ParameterPlaceholderFormat(format), index + 1, parameter.Name);
       }
 
       internal static readonly PdxShaderFeatures.FormatParameterPlaceholder Instance = new PdxShaderFeatures.FormatParameterPlaceholder();
@@ -57,17 +57,17 @@ namespace CWTools.Games
     internal sealed class SignatureFormatTail : FSharpFunc<string, string>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public FSharpFunc<string, string> clo2;
+      public FSharpFunc<string, string> inner;
 
       [DebuggerNonUserCode]
-      internal SignatureFormatTail(FSharpFunc<string, string> clo2)
+      internal SignatureFormatTail(FSharpFunc<string, string> inner)
       {
-        this.clo2 = clo2;
+        this.inner = inner;
       }
 
-      public override string Invoke(string arg20)
+      public override string Invoke(string value)
       {
-        return clo2.Invoke(arg20);
+        return inner.Invoke(value);
       }
     }
 
@@ -75,22 +75,22 @@ namespace CWTools.Games
     internal sealed class SignatureFormat : FSharpFunc<string, FSharpFunc<string, string>>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public FSharpFunc<string, FSharpFunc<string, string>> clo1;
+      public FSharpFunc<string, FSharpFunc<string, string>> inner;
 
       [DebuggerNonUserCode]
-      internal SignatureFormat(FSharpFunc<string, FSharpFunc<string, string>> clo1)
+      internal SignatureFormat(FSharpFunc<string, FSharpFunc<string, string>> inner)
       {
-        this.clo1 = clo1;
+        this.inner = inner;
       }
 
       /// <summary>
       /// Curried first step of the "%s(%s)" format. The name comes first and the parameter list
       /// second.
       /// </summary>
-      public override FSharpFunc<string, string> Invoke(string arg10)
+      public override FSharpFunc<string, string> Invoke(string value)
       {
-        FSharpFunc<string, string> a = clo1.Invoke(arg10);
-        return new PdxShaderFeatures.SignatureFormatTail(a);
+        FSharpFunc<string, string> next = inner.Invoke(value);
+        return new PdxShaderFeatures.SignatureFormatTail(next);
       }
     }
 
@@ -104,21 +104,21 @@ namespace CWTools.Games
 
       public override CompletionResponse Invoke(PdxShaderHlsl.HlslSymbol symbol)
       {
-        // Tags 0 and 1 share the "HLSL type" detail, tag 6 becomes a call snippet, and tag 10 is
-        // shown as a macro. Every other kind falls to the default case with an "HLSL <type>"
+        // The type kinds share the "HLSL type" detail, a function becomes a call snippet, and a
+        // macro is shown as one. Every other kind falls to the default case with an "HLSL <type>"
         // detail.
-        switch ((int)symbol.Kind)
+        switch (symbol.Kind)
         {
-          case 0:
-          case 1:
+          case PdxShaderHlsl.HlslSymbolKind.TypeSymbol:
+          case PdxShaderHlsl.HlslSymbolKind.StructSymbol:
             return CompletionResponse.NewDetailed(symbol.Name, FSharpOption<string>.Some("HLSL type"), null, CompletionCategory.Value);
 
-          case 6:
+          case PdxShaderHlsl.HlslSymbolKind.FunctionSymbol:
           {
             // Each parameter becomes a numbered placeholder so the editor can tab through the
             // arguments. With no parameters the snippet is just "name()".
             FSharpList<string> placeholders = ListModule.MapIndexed<PdxShaderHlsl.HlslParameter, string>(FormatParameterPlaceholder.Instance, symbol.Parameters);
-            string parameters = StringModule.Concat(", ", (IEnumerable<string>)placeholders);
+            string parameters = StringModule.Concat(", ", placeholders);
             string label = symbol.Name;
             FSharpFunc<string, FSharpFunc<string, string>> format = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s(%s)"));
             // A function with parameters x and y gives "name(${1:x}, ${2:y})". The label stays the
@@ -130,7 +130,7 @@ namespace CWTools.Games
             return CompletionResponse.NewSnippet(label, snippet, FSharpOption<string>.Some(detail), null, CompletionCategory.Other);
           }
 
-          case 10:
+          case PdxShaderHlsl.HlslSymbolKind.MacroSymbol:
             return CompletionResponse.NewDetailed(symbol.Name, FSharpOption<string>.Some("HLSL macro"), null, CompletionCategory.Global);
 
           default:
@@ -161,19 +161,19 @@ namespace CWTools.Games
       public override string Invoke(CompletionResponse response)
       {
         string label;
-        if ((object)response is CompletionResponse.Simple)
+        if (response is CompletionResponse.Simple)
         {
-          label = ((CompletionResponse.Simple)(object)response)._label;
+          label = ((CompletionResponse.Simple)response)._label;
         }
-        else if ((object)response is CompletionResponse.Detailed)
+        else if (response is CompletionResponse.Detailed)
         {
-          label = ((CompletionResponse.Detailed)(object)response)._label;
+          label = ((CompletionResponse.Detailed)response)._label;
         }
         else
         {
           // Anything that is neither Simple nor Detailed is assumed to be a Snippet. A new
           // response case would make this cast throw.
-          label = ((CompletionResponse.Snippet)(object)response)._label;
+          label = ((CompletionResponse.Snippet)response)._label;
         }
         return label.ToLowerInvariant();
       }
@@ -346,7 +346,7 @@ namespace CWTools.Games
       public override CompletionResponse Invoke(string name)
       {
         FSharpOption<string> some = FSharpOption<string>.Some("HLSL type");
-        return CompletionResponse.NewDetailed(name, some, (FSharpOption<string>)null, CompletionCategory.Value);
+        return CompletionResponse.NewDetailed(name, some, null, CompletionCategory.Value);
       }
 
       internal static readonly PdxShaderFeatures.TypeCompletion Instance = new PdxShaderFeatures.TypeCompletion();
@@ -366,7 +366,7 @@ namespace CWTools.Games
       public override CompletionResponse Invoke(string name)
       {
         FSharpOption<string> some = FSharpOption<string>.Some("HLSL keyword");
-        return CompletionResponse.NewDetailed(name, some, (FSharpOption<string>)null, CompletionCategory.Value);
+        return CompletionResponse.NewDetailed(name, some, null, CompletionCategory.Value);
       }
 
       internal static readonly PdxShaderFeatures.KeywordCompletion Instance = new PdxShaderFeatures.KeywordCompletion();
@@ -433,7 +433,7 @@ namespace CWTools.Games
       public override CompletionResponse Invoke(string value)
       {
         FSharpOption<string> some = FSharpOption<string>.Some("Vertex semantic");
-        return CompletionResponse.NewDetailed(value, some, (FSharpOption<string>)null, CompletionCategory.Value);
+        return CompletionResponse.NewDetailed(value, some, null, CompletionCategory.Value);
       }
 
       internal static readonly PdxShaderFeatures.SemanticCompletion Instance = new PdxShaderFeatures.SemanticCompletion();
@@ -450,7 +450,7 @@ namespace CWTools.Games
       public override CompletionResponse Invoke(string value)
       {
         FSharpOption<string> some = FSharpOption<string>.Some("FX field type");
-        return CompletionResponse.NewDetailed(value, some, (FSharpOption<string>)null, CompletionCategory.Value);
+        return CompletionResponse.NewDetailed(value, some, null, CompletionCategory.Value);
       }
 
       internal static readonly PdxShaderFeatures.FieldTypeCompletion Instance = new PdxShaderFeatures.FieldTypeCompletion();
@@ -467,7 +467,7 @@ namespace CWTools.Games
       public override CompletionResponse Invoke(string value)
       {
         FSharpOption<string> some = FSharpOption<string>.Some("Effect property");
-        return CompletionResponse.NewDetailed(value, some, (FSharpOption<string>)null, CompletionCategory.Value);
+        return CompletionResponse.NewDetailed(value, some, null, CompletionCategory.Value);
       }
 
       internal static readonly PdxShaderFeatures.EffectPropertyCompletion Instance = new PdxShaderFeatures.EffectPropertyCompletion();
@@ -484,7 +484,7 @@ namespace CWTools.Games
       public override CompletionResponse Invoke(string value)
       {
         FSharpOption<string> some = FSharpOption<string>.Some("Sampler property");
-        return CompletionResponse.NewDetailed(value, some, (FSharpOption<string>)null, CompletionCategory.Value);
+        return CompletionResponse.NewDetailed(value, some, null, CompletionCategory.Value);
       }
 
       internal static readonly PdxShaderFeatures.SamplerPropertyCompletion Instance = new PdxShaderFeatures.SamplerPropertyCompletion();
@@ -501,7 +501,7 @@ namespace CWTools.Games
       public override CompletionResponse Invoke(string value)
       {
         FSharpOption<string> some = FSharpOption<string>.Some("BlendState property");
-        return CompletionResponse.NewDetailed(value, some, (FSharpOption<string>)null, CompletionCategory.Value);
+        return CompletionResponse.NewDetailed(value, some, null, CompletionCategory.Value);
       }
 
       internal static readonly PdxShaderFeatures.BlendStatePropertyCompletion Instance = new PdxShaderFeatures.BlendStatePropertyCompletion();
@@ -518,7 +518,7 @@ namespace CWTools.Games
       public override CompletionResponse Invoke(string value)
       {
         FSharpOption<string> some = FSharpOption<string>.Some("DepthStencilState property");
-        return CompletionResponse.NewDetailed(value, some, (FSharpOption<string>)null, CompletionCategory.Value);
+        return CompletionResponse.NewDetailed(value, some, null, CompletionCategory.Value);
       }
 
       internal static readonly PdxShaderFeatures.DepthStencilStatePropertyCompletion Instance = new PdxShaderFeatures.DepthStencilStatePropertyCompletion();
@@ -535,7 +535,7 @@ namespace CWTools.Games
       public override CompletionResponse Invoke(string value)
       {
         FSharpOption<string> some = FSharpOption<string>.Some("RasterizerState property");
-        return CompletionResponse.NewDetailed(value, some, (FSharpOption<string>)null, CompletionCategory.Value);
+        return CompletionResponse.NewDetailed(value, some, null, CompletionCategory.Value);
       }
 
       internal static readonly PdxShaderFeatures.RasterizerStatePropertyCompletion Instance = new PdxShaderFeatures.RasterizerStatePropertyCompletion();
@@ -555,9 +555,7 @@ namespace CWTools.Games
       /// </summary>
       public override FSharpOption<string> Invoke(PdxShaderSyntax.ShaderSyntaxNode node)
       {
-        PdxShaderSyntax.ShaderNodeKind kind = node.Kind;
-        PdxShaderSyntax.ShaderNodeKind shaderNodeKind = PdxShaderSyntax.ShaderNodeKind.Property;
-        if (kind.Equals(shaderNodeKind))
+        if (node.Kind == PdxShaderSyntax.ShaderNodeKind.Property)
         {
           return node.Key;
         }
@@ -608,7 +606,7 @@ namespace CWTools.Games
       {
         // The detail names the property being completed, for example "CullMode value".
         string text = PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("%s value")).Invoke(name);
-        return CompletionResponse.NewDetailed(value, FSharpOption<string>.Some(text), (FSharpOption<string>)null, CompletionCategory.Value);
+        return CompletionResponse.NewDetailed(value, FSharpOption<string>.Some(text), null, CompletionCategory.Value);
       }
     }
 
@@ -654,17 +652,17 @@ namespace CWTools.Games
     internal sealed class ScalarTypeFormatTail : FSharpFunc<int, string>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public FSharpFunc<int, string> clo2;
+      public FSharpFunc<int, string> inner;
 
       [DebuggerNonUserCode]
-      internal ScalarTypeFormatTail(FSharpFunc<int, string> clo2)
+      internal ScalarTypeFormatTail(FSharpFunc<int, string> inner)
       {
-        this.clo2 = clo2;
+        this.inner = inner;
       }
 
-      public override string Invoke(int arg20)
+      public override string Invoke(int value)
       {
-        return clo2.Invoke(arg20);
+        return inner.Invoke(value);
       }
     }
 
@@ -672,12 +670,12 @@ namespace CWTools.Games
     internal sealed partial class ScalarTypeFormat : FSharpFunc<PdxShaderHlsl.ScalarKind, FSharpFunc<int, string>>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public FSharpFunc<PdxShaderHlsl.ScalarKind, FSharpFunc<int, string>> clo1;
+      public FSharpFunc<PdxShaderHlsl.ScalarKind, FSharpFunc<int, string>> inner;
 
       [DebuggerNonUserCode]
-      internal ScalarTypeFormat(FSharpFunc<PdxShaderHlsl.ScalarKind, FSharpFunc<int, string>> clo1)
+      internal ScalarTypeFormat(FSharpFunc<PdxShaderHlsl.ScalarKind, FSharpFunc<int, string>> inner)
       {
-        this.clo1 = clo1;
+        this.inner = inner;
       }
     }
   }

@@ -464,26 +464,26 @@ public static partial class PdxShaderFeatures
 
     internal sealed partial class ScalarTypeFormat
     {
-        public override FSharpFunc<int, string> Invoke(PdxShaderHlsl.ScalarKind arg10)
+        public override FSharpFunc<int, string> Invoke(PdxShaderHlsl.ScalarKind value)
         {
-            FSharpFunc<int, string> a = clo1.Invoke(arg10);
-            return new ScalarTypeFormatTail(a);
+            FSharpFunc<int, string> next = inner.Invoke(value);
+            return new ScalarTypeFormatTail(next);
         }
     }
 
     [Serializable]
     internal sealed class ParameterPlaceholderFormatTail : FSharpFunc<string, string>
     {
-        public FSharpFunc<string, string> clo2;
+        public FSharpFunc<string, string> inner;
 
-        internal ParameterPlaceholderFormatTail(FSharpFunc<string, string> clo2)
+        internal ParameterPlaceholderFormatTail(FSharpFunc<string, string> inner)
         {
-            this.clo2 = clo2;
+            this.inner = inner;
         }
 
-        public override string Invoke(string arg20)
+        public override string Invoke(string value)
         {
-            return clo2.Invoke(arg20);
+            return inner.Invoke(value);
         }
     }
 

@@ -13,9 +13,6 @@ namespace CWTools.Games
     /// </summary>
     public static class PdxShaderHlsl
     {
-        /// <summary>
-        /// 0 and 1 are the type kinds, 6 functions and 10 macros: completion switches on these tags.
-        /// </summary>
         public enum HlslSymbolKind
         {
             TypeSymbol = 0,
