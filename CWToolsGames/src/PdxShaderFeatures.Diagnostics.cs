@@ -29,17 +29,14 @@ public static partial class PdxShaderFeatures
             // Resolution runs against the open file's snapshot, so a relative target is looked up
             // from that file.
             PdxShaderProject.IncludeResolution includeResolution = PdxShaderProject.resolveInclude(snapshots, current, includeEntry.rawValue);
-            if ((object)includeResolution is PdxShaderProject.IncludeResolution.Resolved)
+            if (includeResolution is PdxShaderProject.IncludeResolution.Resolved resolved)
             {
-                // An empty F# list has a null tail, so a non-null tail means at least one
-                // candidate exists. A Resolved result with no candidates gives no link.
-                FSharpList<PdxShaderProject.ShaderSnapshot> tailOrNull = ((PdxShaderProject.IncludeResolution.Resolved)((object)includeResolution))._candidates.TailOrNull;
-                if (tailOrNull != null)
+                // A Resolved result with no candidates gives no link.
+                if (!resolved._candidates.IsEmpty)
                 {
                     // Only the first candidate becomes the link target. Any further candidates are
                     // ignored here.
-                    PdxShaderProject.ShaderSnapshot headOrDefault = ((PdxShaderProject.IncludeResolution.Resolved)((object)includeResolution))._candidates.HeadOrDefault;
-                    return FSharpOption<ShaderDocumentLink>.Some(new ShaderDocumentLink(rangeFromOffset(filepath, filetext, includeEntry.startOffset, includeEntry.Length), headOrDefault.FilePath));
+                    return FSharpOption<ShaderDocumentLink>.Some(new ShaderDocumentLink(rangeFromOffset(filepath, filetext, includeEntry.startOffset, includeEntry.Length), resolved._candidates.Head.FilePath));
                 }
             }
             // Unresolved or non-Resolved results produce no link, so the include text stays plain.
@@ -65,36 +62,28 @@ public static partial class PdxShaderFeatures
         public override CWError Invoke(PdxShaderSyntax.SyntaxDiagnostic diagnostic)
         {
             string value;
-            // Syntax diagnostic kinds map onto codes: tag 1 gives CWFX102, tags 2 and 3 give
-            // CWFX103, tags 4 and 5 give CWFX104. Tag 0 and any other tag fall back to CWFX101.
-            switch ((int)diagnostic.Kind)
+            // An unclosed string, or any kind not listed, falls back to CWFX101.
+            switch (diagnostic.Kind)
             {
-                case 1:
+                case PdxShaderSyntax.SyntaxDiagnosticKind.UnclosedComment:
                     value = "CWFX102";
                     break;
-                case 2:
-                case 3:
+                case PdxShaderSyntax.SyntaxDiagnosticKind.UnclosedBlock:
+                case PdxShaderSyntax.SyntaxDiagnosticKind.UnclosedRegion:
                     value = "CWFX103";
                     break;
-                case 4:
-                case 5:
+                case PdxShaderSyntax.SyntaxDiagnosticKind.UnexpectedCloser:
+                case PdxShaderSyntax.SyntaxDiagnosticKind.MissingName:
                     value = "CWFX104";
                     break;
                 default:
                     value = "CWFX101";
                     break;
             }
-            Severity item = Severity.Error;
-            string path = snapshot.FilePath;
-            string text = snapshot.Text;
-            int start = diagnostic.Span.Start;
-            int num = diagnostic.Span.Length;
-            // Zero-length spans are widened to 1 so the error still has a visible extent. The same
-            // clamp is passed as the error length below, so both stay equal.
-            int end = ((1 < num) ? num : 1);
-            Position.range item2 = rangeFromOffset(path, text, start, end);
-            num = diagnostic.Span.Length;
-            return new CWError(value, item, item2, (1 < num) ? num : 1, diagnostic.Message, null, null);
+            // Zero-length spans are widened to 1 so the error still has a visible extent, and the
+            // error length is that same width.
+            int length = (1 < diagnostic.Span.Length) ? diagnostic.Span.Length : 1;
+            return new CWError(value, Severity.Error, rangeFromOffset(snapshot.FilePath, snapshot.Text, diagnostic.Span.Start, length), length, diagnostic.Message, null, null);
         }
     }
 
@@ -116,15 +105,8 @@ public static partial class PdxShaderFeatures
         public override CWError Invoke(PdxShaderPreprocessor.PreprocessorDiagnostic diagnostic)
         {
             string code = diagnostic.Code;
-            Severity item = Severity.Error;
-            string path = snapshot.FilePath;
-            string text = snapshot.Text;
-            int start = diagnostic.Span.Start;
-            int num = diagnostic.Span.Length;
-            int end = ((1 < num) ? num : 1);
-            Position.range item2 = rangeFromOffset(path, text, start, end);
-            num = diagnostic.Span.Length;
-            return new CWError(code, item, item2, (1 < num) ? num : 1, diagnostic.Message, null, null);
+            int length = (1 < diagnostic.Span.Length) ? diagnostic.Span.Length : 1;
+            return new CWError(code, Severity.Error, rangeFromOffset(snapshot.FilePath, snapshot.Text, diagnostic.Span.Start, length), length, diagnostic.Message, null, null);
         }
     }
 
@@ -146,15 +128,8 @@ public static partial class PdxShaderFeatures
         public override CWError Invoke(PdxShaderHlsl.HlslDiagnostic diagnostic)
         {
             string code = diagnostic.Code;
-            Severity item = Severity.Warning;
-            string path = snapshot.FilePath;
-            string text = snapshot.Text;
-            int start = diagnostic.Span.Start;
-            int num = diagnostic.Span.Length;
-            int end = ((1 < num) ? num : 1);
-            Position.range item2 = rangeFromOffset(path, text, start, end);
-            num = diagnostic.Span.Length;
-            return new CWError(code, item, item2, (1 < num) ? num : 1, diagnostic.Message, null, null);
+            int length = (1 < diagnostic.Span.Length) ? diagnostic.Span.Length : 1;
+            return new CWError(code, Severity.Warning, rangeFromOffset(snapshot.FilePath, snapshot.Text, diagnostic.Span.Start, length), length, diagnostic.Message, null, null);
         }
     }
 
@@ -207,39 +182,28 @@ public static partial class PdxShaderFeatures
 
         public override FSharpOption<CWError> Invoke(PdxShaderRuntime.ShaderSemanticReference reference)
         {
-            // Reference kinds 0 to 4 map to a code and message. Tags 0 to 2 share CWFX001 and
-            // differ only in the stage named. Any other tag yields no pair, so no error is
-            // produced for it.
-            FSharpOption<Tuple<string, string>> fSharpOption = (int)reference.Kind switch
+            // Each reference kind maps to a code and message. The three shader stages share
+            // CWFX001 and differ only in the stage named. Any other kind yields no pair, so no
+            // error is produced for it.
+            FSharpOption<Tuple<string, string>> codeAndMessage = reference.Kind switch
             {
-                0 => FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>("CWFX001", PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Effect references undefined Vertex MainCode \"%s\"")).Invoke(reference.Name))),
-                1 => FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>("CWFX001", PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Effect references undefined Pixel MainCode \"%s\"")).Invoke(reference.Name))),
-                2 => FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>("CWFX001", PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Effect references undefined Geometry MainCode \"%s\"")).Invoke(reference.Name))),
-                3 => FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>("CWFX003", PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Effect references undefined render state \"%s\"")).Invoke(reference.Name))),
-                4 => FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>("CWFX002", PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("MainCode references undefined ConstantBuffer \"%s\"")).Invoke(reference.Name))),
+                PdxShaderRuntime.ShaderSemanticReferenceKind.EffectVertexShader => FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>("CWFX001", PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Effect references undefined Vertex MainCode \"%s\"")).Invoke(reference.Name))),
+                PdxShaderRuntime.ShaderSemanticReferenceKind.EffectPixelShader => FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>("CWFX001", PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Effect references undefined Pixel MainCode \"%s\"")).Invoke(reference.Name))),
+                PdxShaderRuntime.ShaderSemanticReferenceKind.EffectGeometryShader => FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>("CWFX001", PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Effect references undefined Geometry MainCode \"%s\"")).Invoke(reference.Name))),
+                PdxShaderRuntime.ShaderSemanticReferenceKind.EffectRenderState => FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>("CWFX003", PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Effect references undefined render state \"%s\"")).Invoke(reference.Name))),
+                PdxShaderRuntime.ShaderSemanticReferenceKind.MainCodeConstantBuffer => FSharpOption<Tuple<string, string>>.Some(new Tuple<string, string>("CWFX002", PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("MainCode references undefined ConstantBuffer \"%s\"")).Invoke(reference.Name))),
                 _ => null,
             };
-            FSharpOption<Tuple<string, string>> fSharpOption2 = fSharpOption;
             // A kind with no mapped code produces None, so the caller can drop it instead of
             // raising an error.
-            if (fSharpOption2 == null)
+            if (codeAndMessage == null)
             {
                 return null;
             }
-            FSharpOption<Tuple<string, string>> option = fSharpOption2;
-            string item = option.Value.Item1;
-            string item2 = option.Value.Item2;
-            Severity item3 = Severity.Warning;
-            Position.range range = reference.Range;
-            ref Position.range range2 = ref reference.Range;
-            // The error width comes from two bit fields of the packed range code, their
-            // difference, clamped below at 1. A reference whose fields give 0 or a negative value
-            // still gets width 1.
-            int num = (int)((range2.code & 9218868437227405312L) >> 52);
-            ref Position.range range3 = ref reference.Range;
-            int num2 = num - (int)((range3.code & 4292870144L) >> 21);
-            int end = ((1 < num2) ? num2 : 1);
-            return FSharpOption<CWError>.Some(new CWError(item, item3, range, end, item2, null, null));
+            // The error width is the end column less the start column, clamped below at 1. A
+            // reference whose columns give 0 or a negative value still gets width 1.
+            int width = reference.Range.EndColumn - reference.Range.StartColumn;
+            return FSharpOption<CWError>.Some(new CWError(codeAndMessage.Value.Item1, Severity.Warning, reference.Range, (1 < width) ? width : 1, codeAndMessage.Value.Item2, null, null));
         }
 
         internal static readonly UnresolvedReferenceError Instance = new UnresolvedReferenceError();
@@ -254,11 +218,11 @@ public static partial class PdxShaderFeatures
         }
 
         /// <summary>
-        /// A reference counts as unresolved only when its definitions list is empty (null tail).
+        /// A reference counts as unresolved only when its definitions list is empty.
         /// </summary>
         public override bool Invoke(PdxShaderRuntime.ShaderSemanticReference reference)
         {
-            return reference.Definitions.TailOrNull == null;
+            return reference.Definitions.IsEmpty;
         }
 
         internal static readonly IsUnresolvedReference Instance = new IsUnresolvedReference();
@@ -463,7 +427,7 @@ public static partial class PdxShaderFeatures
             {
                 case 0:
                     {
-                        PdxShaderProject.IncludeProblem.MissingInclude missingInclude = (PdxShaderProject.IncludeProblem.MissingInclude)((object)problem);
+                        PdxShaderProject.IncludeProblem.MissingInclude missingInclude = (PdxShaderProject.IncludeProblem.MissingInclude)problem;
                         string includingPath = missingInclude._includingPath;
                         // The missing-target error is anchored at the include statement's start
                         // and length in the open file.
@@ -479,7 +443,7 @@ public static partial class PdxShaderFeatures
                     }
                 case 1:
                     {
-                        PdxShaderProject.IncludeProblem.AmbiguousInclude ambiguousInclude = (PdxShaderProject.IncludeProblem.AmbiguousInclude)((object)problem);
+                        PdxShaderProject.IncludeProblem.AmbiguousInclude ambiguousInclude = (PdxShaderProject.IncludeProblem.AmbiguousInclude)problem;
                         string includingPath = ambiguousInclude._includingPath;
                         if (string.Equals(PdxShaderProject.canonicalizePath(includingPath), PdxShaderProject.canonicalizePath(filepath), StringComparison.Ordinal))
                         {
@@ -500,7 +464,7 @@ public static partial class PdxShaderFeatures
                     }
                 case 2:
                     {
-                        PdxShaderProject.IncludeProblem.CyclicInclude cyclicInclude = (PdxShaderProject.IncludeProblem.CyclicInclude)((object)problem);
+                        PdxShaderProject.IncludeProblem.CyclicInclude cyclicInclude = (PdxShaderProject.IncludeProblem.CyclicInclude)problem;
                         string includingPath = cyclicInclude._includingPath;
                         if (string.Equals(PdxShaderProject.canonicalizePath(includingPath), PdxShaderProject.canonicalizePath(filepath), StringComparison.Ordinal))
                         {
@@ -516,7 +480,7 @@ public static partial class PdxShaderFeatures
                     }
                 case 3:
                     {
-                        PdxShaderProject.IncludeProblem.IncludeBudgetExceeded includeBudgetExceeded = (PdxShaderProject.IncludeProblem.IncludeBudgetExceeded)((object)problem);
+                        PdxShaderProject.IncludeProblem.IncludeBudgetExceeded includeBudgetExceeded = (PdxShaderProject.IncludeProblem.IncludeBudgetExceeded)problem;
                         string includingPath = includeBudgetExceeded._includingPath;
                         if (string.Equals(PdxShaderProject.canonicalizePath(includingPath), PdxShaderProject.canonicalizePath(filepath), StringComparison.Ordinal))
                         {
@@ -562,7 +526,7 @@ public static partial class PdxShaderFeatures
         {
             if (problem.Tag == 2)
             {
-                PdxShaderProject.IncludeProblem.CyclicInclude cyclicInclude = (PdxShaderProject.IncludeProblem.CyclicInclude)((object)problem);
+                PdxShaderProject.IncludeProblem.CyclicInclude cyclicInclude = (PdxShaderProject.IncludeProblem.CyclicInclude)problem;
                 string includingPath = cyclicInclude._includingPath;
                 FSharpList<string> cyclePath = cyclicInclude._cyclePath;
                 // Both conditions are needed. The first excludes cycles already reported for this
