@@ -26,7 +26,7 @@ namespace CWTools.Games
       {
         // The cycle is joined as "a -> b -> c", and the error is put at the include entry that
         // started the cycle, not at the file where the loop closes.
-        return global::CWTools.Games.PdxShaderFeatures.includeProblemError(this.filepath, this.filetext, PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>((PrintfFormat<FSharpFunc<string, string>, Unit, string, string>)new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Include cycle detected: %s")).Invoke(StringModule.Concat(" -> ", (IEnumerable<string>)cyclePath)), anchor.startOffset, anchor.Length);
+        return global::CWTools.Games.PdxShaderFeatures.includeProblemError(this.filepath, this.filetext, PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Include cycle detected: %s")).Invoke(StringModule.Concat(" -> ", cyclePath)), anchor.startOffset, anchor.Length);
       }
     }
     /// <summary>
@@ -120,14 +120,8 @@ namespace CWTools.Games
       {
         int rank = PdxShaderProject.originRank(declaration.Origin);
         string file = declaration.FilePath;
-        range startRange = declaration.Range;
-        // The low 21 bits of range.code hold the start line, so lines up to 2097151 fit; for
-        // example a code of 0x600005 gives line 5.
-        int startLine = (int)((startRange.code & 2097151L) >> 0);
-        range columnRange = declaration.Range;
-        // Bits 21 through 31 hold the start column, so a code of 0x600005 gives column 3; only the
-        // start of the range takes part in the key.
-        return new Tuple<int, string, int, int>(rank, file, startLine, (int)((columnRange.code & 4292870144L) >> 21));
+        // Only the start of the range takes part in the key.
+        return new Tuple<int, string, int, int>(rank, file, declaration.Range.StartLine, declaration.Range.StartColumn);
       }
 
       internal static readonly global::CWTools.Games.PdxShaderFeatures.DeclarationSortKey Instance = new global::CWTools.Games.PdxShaderFeatures.DeclarationSortKey();
@@ -209,13 +203,9 @@ namespace CWTools.Games
       public override bool Invoke(PdxShaderRuntime.ShaderDeclaration declaration)
       {
         string declarationFile = declaration.FilePath;
-        string targetFile;
-        {
-          // The target range holds only a file index, so the path is looked up in the shared table
-          // before it is compared with the declaration's file.
-          int fileIndex = target.fileindex;
-          targetFile = fileIndexTable.IndexToFile(fileIndex);
-        }
+        // The target range holds only a file index, so the path is looked up in the shared table
+        // before it is compared with the declaration's file.
+        string targetFile = target.FileName;
         // Both paths are canonicalized before the ordinal comparison, so two spellings of the same
         // file still match; after that the comparison is case-sensitive.
         if (string.Equals(PdxShaderProject.canonicalizePath(declarationFile), PdxShaderProject.canonicalizePath(targetFile), StringComparison.Ordinal))
@@ -223,10 +213,9 @@ namespace CWTools.Games
           range declarationRange = declaration.Range;
           // Only the start line and start column are compared, so a declaration whose range begins
           // where the target begins matches even if the two ranges end in different places.
-          if ((int)((declarationRange.code & 2097151L) >> 0) == (int)((this.target.code & 2097151L) >> 0))
+          if (declarationRange.StartLine == this.target.StartLine)
           {
-            declarationRange = declaration.Range;
-            return (int)((declarationRange.code & 4292870144L) >> 21) == (int)((this.target.code & 4292870144L) >> 21);
+            return declarationRange.StartColumn == this.target.StartColumn;
           }
         }
         return false;
@@ -364,9 +353,9 @@ namespace CWTools.Games
       public override FSharpOption<FSharpList<PdxShaderSyntax.ShaderSyntaxNode>> Invoke(PdxShaderSyntax.ShaderSyntaxNode child)
       {
         FSharpList<PdxShaderSyntax.ShaderSyntaxNode> path = PdxShaderFeatures.containingNodePath(this.offset, child);
-        // A path with no tail holds one node or none, which this treats as no match inside the
-        // child, so None is returned rather than a bare path.
-        if ((object)path.TailOrNull == null)
+        // An empty path means the offset is not inside the child, so None is returned rather
+        // than a bare path.
+        if (path.IsEmpty)
         {
           return null;
         }
@@ -383,19 +372,19 @@ namespace CWTools.Games
       public override FSharpOption<PdxShaderSyntax.ShaderNodeKind> Invoke(PdxShaderSyntax.ShaderSyntaxNode node)
       {
         PdxShaderSyntax.ShaderNodeKind kind = node.Kind;
-        // Only these union tags count as selectable node kinds; every other kind gives None, so
+        // Only the named blocks count as selectable node kinds; every other kind gives None, so
         // the caller can skip it with a choose.
-        switch ((int)kind)
+        switch (kind)
         {
-          case 1:
-          case 7:
-          case 8:
-          case 9:
-          case 10:
-          case 11:
-          case 12:
-          case 13:
-          case 14:
+          case PdxShaderSyntax.ShaderNodeKind.Effect:
+          case PdxShaderSyntax.ShaderNodeKind.MainCode:
+          case PdxShaderSyntax.ShaderNodeKind.ConstantBuffer:
+          case PdxShaderSyntax.ShaderNodeKind.VertexStruct:
+          case PdxShaderSyntax.ShaderNodeKind.BlendState:
+          case PdxShaderSyntax.ShaderNodeKind.DepthStencilState:
+          case PdxShaderSyntax.ShaderNodeKind.RasterizerState:
+          case PdxShaderSyntax.ShaderNodeKind.Sampler:
+          case PdxShaderSyntax.ShaderNodeKind.TextureSampler:
             return FSharpOption<PdxShaderSyntax.ShaderNodeKind>.Some(kind);
           default:
             return null;
@@ -413,10 +402,8 @@ namespace CWTools.Games
       }
       public override bool Invoke(PdxShaderSyntax.ShaderSyntaxNode node)
       {
-        PdxShaderSyntax.ShaderNodeKind kind = node.Kind;
-        PdxShaderSyntax.ShaderNodeKind hlslRegion = global::CWTools.Games.PdxShaderSyntax.ShaderNodeKind.HlslRegion;
-        // Structural equality against the HlslRegion case finds the nodes that hold raw HLSL text.
-        return kind.Equals(hlslRegion);
+        // Equality with the HlslRegion kind finds the nodes that hold raw HLSL text.
+        return node.Kind == PdxShaderSyntax.ShaderNodeKind.HlslRegion;
       }
 
       internal static readonly PdxShaderFeatures.IsHlslRegion Instance = new PdxShaderFeatures.IsHlslRegion();
@@ -432,31 +419,14 @@ namespace CWTools.Games
       }
       public override bool Invoke(PdxShaderSyntax.ShaderToken token)
       {
-        // A token is kept only if it starts at or before the offset and is not whitespace, a
+        // A token is kept only if it ends at or before the offset and is not whitespace, a
         // newline or a comment, which lets a search for the nearest earlier token pass over
         // trivia.
-        if (token.span.End <= this.offset)
-        {
-          PdxShaderSyntax.ShaderTokenKind kind = token.kind;
-          PdxShaderSyntax.ShaderTokenKind excluded = global::CWTools.Games.PdxShaderSyntax.ShaderTokenKind.Whitespace;
-          if (!kind.Equals(excluded))
-          {
-            kind = token.kind;
-            excluded = global::CWTools.Games.PdxShaderSyntax.ShaderTokenKind.NewLine;
-            if (!kind.Equals(excluded))
-            {
-              kind = token.kind;
-              excluded = global::CWTools.Games.PdxShaderSyntax.ShaderTokenKind.LineComment;
-              if (!kind.Equals(excluded))
-              {
-                kind = token.kind;
-                excluded = global::CWTools.Games.PdxShaderSyntax.ShaderTokenKind.BlockComment;
-                return !kind.Equals(excluded);
-              }
-            }
-          }
-        }
-        return false;
+        return token.span.End <= this.offset
+               && token.kind != PdxShaderSyntax.ShaderTokenKind.Whitespace
+               && token.kind != PdxShaderSyntax.ShaderTokenKind.NewLine
+               && token.kind != PdxShaderSyntax.ShaderTokenKind.LineComment
+               && token.kind != PdxShaderSyntax.ShaderTokenKind.BlockComment;
       }
     }
     [global::System.Serializable]
@@ -562,7 +532,7 @@ namespace CWTools.Games
         PdxShaderProject.ShaderSemanticSnapshot semantic = pair.Item2;
         // Symbols are collected from every presence region in the semantic snapshot; the syntax
         // snapshot in the pair is not used here.
-        return ListModule.Collect<PdxShaderPreprocessor.PresenceRegion, string>((FSharpFunc<PdxShaderPreprocessor.PresenceRegion, FSharpList<string>>)PdxShaderFeatures.RegionSymbols.Instance, semantic.preprocessor.regions);
+        return ListModule.Collect<PdxShaderPreprocessor.PresenceRegion, string>(PdxShaderFeatures.RegionSymbols.Instance, semantic.preprocessor.regions);
       }
 
       internal static readonly PdxShaderFeatures.SnapshotRegionSymbols Instance = new PdxShaderFeatures.SnapshotRegionSymbols();
