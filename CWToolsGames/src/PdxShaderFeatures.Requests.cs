@@ -48,17 +48,17 @@ namespace CWTools.Games
       // project-wide declaration at the position, then a resolved semantic reference. Reordering
       // changes which name is searched when several overlap.
       var seed = referenceSelection != null ? referenceSelection : declarationSelection;
-      var seed2 = seed != null ? seed : semanticReferenceSelection;
+      var selection = seed != null ? seed : semanticReferenceSelection;
       FSharpList<global::CWTools.Utilities.Position.range> result;
       // Nothing under the cursor gives an empty list rather than null.
-      if (seed2 == null)
+      if (selection == null)
       {
         result = ListModule.Empty<global::CWTools.Utilities.Position.range>();
       }
       else
       {
-        var name = seed2.Value.Item1;
-        var names = seed2.Value.Item2;
+        var name = selection.Value.Item1;
+        var names = selection.Value.Item2;
         var declarationRanges = ListModule.Map(
           FuncConvert.FromFunc<ShaderDeclaration, global::CWTools.Utilities.Position.range>(declaration => declaration.Range),
           ListModule.Filter(FuncConvert.FromFunc<ShaderDeclaration, bool>(declaration => declaration.Name == name && names.Contains(declaration.Id)), allDeclarations));
@@ -471,7 +471,6 @@ namespace CWTools.Games
         return ListModule.Empty<ShaderSyntaxNode>();
       }
 
-      ShaderSyntaxNode item = node;
       FSharpOption<FSharpList<ShaderSyntaxNode>> childPath = ListModule.TryPick(
         FuncConvert.FromFunc<ShaderSyntaxNode, FSharpOption<FSharpList<ShaderSyntaxNode>>>(child =>
         {
@@ -480,7 +479,7 @@ namespace CWTools.Games
         }),
         node.children);
       FSharpList<ShaderSyntaxNode> suffix = childPath != null ? childPath.Value : ListModule.Empty<ShaderSyntaxNode>();
-      return FSharpList<ShaderSyntaxNode>.Cons(item, suffix);
+      return FSharpList<ShaderSyntaxNode>.Cons(node, suffix);
 
     }
   }

@@ -77,7 +77,7 @@ namespace CWTools.Games
                         FSharpFunc<Entity, IEnumerable<Tuple<string, string>>>.FromConverter(
                             x => MapModule.ToSeq(variablesInEntity(x))),
                         SeqModule.Filter(
-                            FSharpFunc<Entity, bool>.FromConverter(scriptedVarsPath => scriptedVarsPath.filepath.Replace('\\', '/').Contains("common/scripted_variables/", StringComparison.OrdinalIgnoreCase)),
+                            FSharpFunc<Entity, bool>.FromConverter(e => e.filepath.Replace('\\', '/').Contains("common/scripted_variables/", StringComparison.OrdinalIgnoreCase)),
                             allEntities))));
 
             var effectDefs = definitionNodes(lu, "scripted_effect", entitiesByFile);
